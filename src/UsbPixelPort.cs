@@ -1,0 +1,2 @@
+namespace parcheo;
+public sealed record UsbPixelPort(string Id,string Name);

@@ -1,10 +1,13 @@
 using System.Text.Json;
+#if WINDOWS
 using Windows.Storage.Pickers;
+#endif
 namespace parcheo;
 public partial class MainPage : ContentPage
 {
     enum Tool { Select, Node, Cut, Pencil, Circle, Ellipse, Line, StartLed }
-    async Task ExportUserLibrary()
+#if WINDOWS
+    async Task ExportLibrary()
     {
         // Blocks a second export while the picker is open.
         if(libraryBusy) return; libraryBusy=true;
@@ -23,7 +26,7 @@ public partial class MainPage : ContentPage
         catch(Exception ex){Refresh("No se pudo exportar: "+ex.Message);}
         finally{libraryBusy=false;}
     }
-    async Task<string?> PickDocumentSavePath()
+    async Task<string?> PickSavePath()
     {
         var picker=new FileSavePicker{SuggestedFileName=document.Name=="Sin título"?"Mi parcheo":document.Name};
         picker.FileTypeChoices.Add("Parcheo DRARIZA",new List<string>{".xrcn"});
@@ -31,6 +34,7 @@ public partial class MainPage : ContentPage
         WinRT.Interop.InitializeWithWindow.Initialize(picker,WinRT.Interop.WindowNative.GetWindowHandle(window));
         return (await picker.PickSaveFileAsync())?.Path;
     }
+#endif
 }
 public static class BlockEditing
 {

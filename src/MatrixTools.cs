@@ -80,13 +80,13 @@ public static class MatrixEditing
             var oldBounds=SelectionEditing.Bounds([f]);
             result=InCells(f,new V(0,0));
             var c=SelectionEditing.Bounds([result]);
-            if(c.max.X-c.min.X+1>doc.Width+.001f||c.max.Y-c.min.Y+1>doc.Height+.001f)return false;
+            if(c.Max.X-c.Min.X+1>doc.Width+.001f||c.Max.Y-c.Min.Y+1>doc.Height+.001f)return false;
             // The matrix stays on its old cell, clamped inside the area. Width 10, extent 4 and
             // old min 8.3 give 6.
-            var origin=new V(Math.Clamp(MathF.Floor(oldBounds.min.X),0,
-                    Math.Max(0,MathF.Floor(doc.Width-(c.max.X-c.min.X+1)+.001f))),
-                Math.Clamp(MathF.Floor(oldBounds.min.Y),0,
-                    Math.Max(0,MathF.Floor(doc.Height-(c.max.Y-c.min.Y+1)+.001f))));
+            var origin=new V(Math.Clamp(MathF.Floor(oldBounds.Min.X),0,
+                    Math.Max(0,MathF.Floor(doc.Width-(c.Max.X-c.Min.X+1)+.001f))),
+                Math.Clamp(MathF.Floor(oldBounds.Min.Y),0,
+                    Math.Max(0,MathF.Floor(doc.Height-(c.Max.Y-c.Min.Y+1)+.001f))));
             result.Transform(p=>p+origin);
             // The free shape is kept one level deep.
             result.FreeShape=ContourEditing.Clone(f.FreeShape??f);result.FreeShape.FreeShape=null;
@@ -127,7 +127,7 @@ public static class MatrixEditing
         if(blocks)
         {
             var old=SelectionEditing.Bounds([figure]);
-            spaced=InCells(spaced,new V(MathF.Floor(old.min.X),MathF.Floor(old.min.Y)));
+            spaced=InCells(spaced,new V(MathF.Floor(old.Min.X),MathF.Floor(old.Min.Y)));
             if(!Fits(doc,spaced)){error="La matriz no cabe aquí. Mueve la pieza o amplía el área principal.";return false;}
         }
         // The figure itself is excluded, so only other pixels count as overlap.
@@ -169,7 +169,7 @@ public static class MatrixEditing
         var result=placement.Create();
         var bounds=SelectionEditing.Bounds([result]);
         // Move each LED once to its final offset.
-        result.Transform(p=>p+topLeft+new V(.5f,.5f)-bounds.min);
+        result.Transform(p=>p+topLeft+new V(.5f,.5f)-bounds.Min);
         // Keep each LED's number, output and break from the original figure.
         var oldLeds=figure.Leds.OrderBy(p=>p.Number).ToList();
         // LEDs beyond the original count are dropped, so numbering is copied one to one.
@@ -185,7 +185,7 @@ public static class MatrixEditing
     public static bool Fits(PatchDocument doc,VectorFigure f)=>
         f.Leds.All(p=>p.X>=.499f&&p.Y>=.499f&&p.X<=doc.Width-.499f&&p.Y<=doc.Height-.499f);
     public static void Mirror(VectorFigure figure,bool horizontal){
-        var b=SelectionEditing.Bounds([figure]);var c=(b.min+b.max)*.5f;
+        var b=SelectionEditing.Bounds([figure]);var c=(b.Min+b.Max)*.5f;
         // The figure is reflected about the bounds center, so with center X 5 a point at 2 moves
         // to 8.
         figure.Transform(p=>horizontal?new V(2*c.X-p.X,p.Y):new V(p.X,2*c.Y-p.Y));}

@@ -69,10 +69,10 @@ public class LibraryCatalog
         if(figures.Count==0)throw new InvalidDataException("Selecciona las figuras que quieres guardar.");
         var b=SelectionEditing.Bounds(figures);
         var origin=document.Blocks?new V(.5f,.5f):new V(0,0);
-        foreach(var f in figures){f.Locked=false;f.Transform(p=>p+origin-b.min);}
+        foreach(var f in figures){f.Locked=false;f.Transform(p=>p+origin-b.Min);}
         // The size is the extent plus one cell, with a minimum of 10, so LEDs spanning 0.5 to 7.5
         // give 10.
-        var item=new LibraryItem{Name=name.Trim(),Document=new PatchDocument{Width=Math.Max(10,MathF.Ceiling(b.max.X-b.min.X+1)),Height=Math.Max(10,MathF.Ceiling(b.max.Y-b.min.Y+1)),
+        var item=new LibraryItem{Name=name.Trim(),Document=new PatchDocument{Width=Math.Max(10,MathF.Ceiling(b.Max.X-b.Min.X+1)),Height=Math.Max(10,MathF.Ceiling(b.Max.Y-b.Min.Y+1)),
             Blocks=document.Blocks,OutputCount=document.OutputCount,ChipType=document.ChipType,ColorOrder=document.ColorOrder,Figures=figures}};
         // The round trip through Read makes a captured module pass the same checks as a loaded
         // one.

@@ -2,7 +2,7 @@ namespace parcheo;
 
 public static class SelectionEditing
 {
-    public static (V, V) Bounds(IEnumerable<VectorFigure> figures)
+    public static (V Min, V Max) Bounds(IEnumerable<VectorFigure> figures)
     {
         var points = figures.SelectMany(f => f.Matrix == null ? f.Flatten(true) : f.Nodes.Select(n => n.Position)).ToList();
         return points.Count == 0 ? (new V(), new V()) : (new V(points.Min(p => p.X), points.Min(p => p.Y)), new V(points.Max(p => p.X), points.Max(p => p.Y)));

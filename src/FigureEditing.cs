@@ -1,0 +1,74 @@
+namespace parcheo;
+
+public static class PixelEditing
+{
+    /// <summary>
+    /// Gives the figure count LEDs, evenly spaced along its path and numbered on from its first LED.
+    /// The later LEDs of that output move by the difference, so the output stays continuous:
+    /// growing A1–A10 to 12 LEDs turns a figure at A11–A20 into A13–A22. Nothing changes on refusal.
+    /// </summary>
+    public static bool Resize(PatchDocument doc, VectorFigure figure, int count, out string error)
+    {
+        error = "";
+        if (figure.Locked) { error = "Desbloquea la figura para editarla."; return false; }
+        if (count is < 1 or > OutputCapacity.PixelsPerOutput) { error = "La cantidad debe estar entre 1 y 1024."; return false; }
+        var ports = figure.Leds.Select(p => p.Output).Distinct().ToList();
+        if (ports.Count > 1) { error = "El recorrido requiere una sola salida por figura."; return false; }
+        var output = ports.FirstOrDefault() ?? "A";
+        var others = doc.Figures.Where(f => f != figure).SelectMany(f => f.Leds).Where(p => p.Output == output).ToList();
+        // A figure without LEDs starts after the last address of output A.
+        int first = figure.Leds.Count > 0 ? figure.Leds.Min(p => p.Number) : FigureFactory.NextAddress(doc, output);
+        int last = figure.Leds.Count > 0 ? figure.Leds.Max(p => p.Number) : first - 1;
+        int shift = first + count - 1 - last;
+        if (others.Any(p => p.Number >= first && p.Number <= last)) { error = "Ese rango físico ya está asignado."; return false; }
+        var later = others.Where(p => p.Number > last).ToList();
+        int limit = OutputCapacity.Limit(doc, output);
+        if (first + count - 1 > limit || later.Any(p => p.Number + shift > limit))
+        { error = $"La salida {output[0] - 64} admite {limit} píxeles: no caben {count} en esta figura."; return false; }
+        foreach (var led in later) led.Number += shift;
+        // A reversed figure keeps its numbers running against the path.
+        figure.Leds = Enumerable.Range(0, count).Select(i => new LedPoint
+            { Output = output, Number = figure.WiringReversed ? first + count - 1 - i : first + i }).ToList();
+        figure.Rebuild();
+        return true;
+    }
+}
+
+public static class FigureFactory
+{
+    /// <summary>
+    /// A drag from start to end gives a straight line, or with ellipse the closed ellipse inscribed in
+    /// the box they span, as four Bezier nodes from the top, clockwise. LEDs are added by the caller.
+    /// </summary>
+    public static VectorFigure FromDrag(V start, V end, bool ellipse = false)
+    {
+        if (!ellipse) return new VectorFigure { Name = "Línea", Nodes = [Anchor.At(start), Anchor.At(end)] };
+        var c = (start + end) * .5f;
+        float rx = Math.Abs(end.X - start.X) / 2, ry = Math.Abs(end.Y - start.Y) / 2;
+        // Handles of 0.5523 times the radius make each quarter a close fit to a circular arc.
+        const float k = .5523f;
+        Anchor Node(float x, float y, float dx, float dy) => new()
+        {
+            Position = c + new V(x, y), Incoming = c + new V(x - dx, y - dy), Outgoing = c + new V(x + dx, y + dy)
+        };
+        return new VectorFigure
+        {
+            Name = rx == ry ? "Círculo" : "Óvalo", Closed = true,
+            Nodes = [Node(0, -ry, k * rx, 0), Node(rx, 0, 0, k * ry), Node(0, ry, -k * rx, 0), Node(-rx, 0, 0, -k * ry)]
+        };
+    }
+
+    /// <summary>The number after the highest one used on the output, so 1 on an empty output.</summary>
+    public static int NextAddress(PatchDocument doc, string output) =>
+        doc.Figures.SelectMany(f => f.Leds).Where(p => p.Output == output).Select(p => p.Number).DefaultIfEmpty().Max() + 1;
+
+    /// <summary>
+    /// LEDs that fit the path at the given spacing: an open path of length 100 at spacing 25 holds 5,
+    /// a closed one 4, because its last gap closes the loop.
+    /// </summary>
+    public static int CountBySpacing(VectorFigure figure, float spacing)
+    {
+        var gaps = (int)MathF.Round(figure.PathLength() / spacing);
+        return figure.Closed ? Math.Max(1, gaps) : gaps + 1;
+    }
+}

@@ -1,0 +1,16 @@
+// The stand-in board as a console program: dotnet run --project stubs/board -- [--host 127.0.0.1]
+// [--port 8480] [--firmware 43] [--plain]. It prints what it stores and receives until Ctrl+C.
+using StandIn;
+
+string Option(string name, string fallback) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault() ?? fallback;
+var host = Option("--host", "127.0.0.1");
+using var board = new Board(host, int.Parse(Option("--port", "8480")))
+{
+    FirmwareVersion = int.Parse(Option("--firmware", "43")),
+    Reliable = !args.Contains("--plain")
+};
+board.Log += line => Console.WriteLine($"[{board.Name}] {line}");
+Console.WriteLine($"Tarjeta de prueba {board.Id} en http://{host}:{board.Port}/ (descubrimiento UDP 4210, LIVE UDP 4211). Ctrl+C termina.");
+var stop = new TaskCompletionSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+await stop.Task;

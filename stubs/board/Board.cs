@@ -167,12 +167,17 @@ public sealed class Board : IDisposable
         return new { key = Convert.ToBase64String(key), interval = 33, reliable = Reliable };
     }
 
-    object Received(byte[] pixels)
+    internal object Received(byte[] pixels)
     {
-        LastFrame = pixels;
-        if (++FramesReceived % 100 == 1) Log?.Invoke($"fotogramas recibidos: {FramesReceived}");
+        lock (gate)
+        {
+            LastFrame = pixels;
+            if (++FramesReceived % 100 == 1) Log?.Invoke($"fotogramas recibidos: {FramesReceived}");
+        }
         return new { ok = true };
     }
+
+    internal void Note(string line) => Log?.Invoke(line);
 
     object Rename(JsonObject body)
     {

@@ -72,3 +72,77 @@ public static class FigureFactory
         return figure.Closed ? Math.Max(1, gaps) : gaps + 1;
     }
 }
+
+public static class FigureOutputEditing
+{
+    /// <summary>
+    /// Moves every LED of the figure to another output, where they take its lowest free numbers in
+    /// their wiring order. Nothing changes when the output is not there or has too little room.
+    /// </summary>
+    public static bool Move(PatchDocument doc, VectorFigure figure, string output, out string message)
+    {
+        message = "";
+        if (figure.Locked) { message = "Desbloquea la figura para editarla."; return false; }
+        if (!OutputCapacity.Valid(output, doc.OutputCount)) { message = "Elige una salida disponible."; return false; }
+        // The figure's own LEDs do not take room from the output it moves to.
+        var rest = new PatchDocument { OutputCount = doc.OutputCount, ChipType = doc.ChipType, ColorOrder = doc.ColorOrder, Outputs = doc.Outputs, Figures = doc.Figures.Where(f => f != figure).ToList() };
+        var free = OutputCapacity.Free(rest, output);
+        if (free.Count < figure.Leds.Count)
+        { message = $"La salida {output[0] - 64} tiene {free.Count} LEDs libres y la figura necesita {figure.Leds.Count}."; return false; }
+        var leds = figure.Leds.OrderBy(p => p.Number).ToList();
+        for (int i = 0; i < leds.Count; i++) { leds[i].Output = output; leds[i].Number = free[i]; }
+        return true;
+    }
+}
+
+/// <summary>The corners of a closed outline.</summary>
+public sealed record ShapePath(IReadOnlyList<V> Corners);
+
+public static class VectorShapes
+{
+    /// <summary>A star as wide as width, its points on the outer circle and its notches ratio times nearer the centre.</summary>
+    public static ShapePath RegularStar(float width, int points, float ratio) =>
+        Around(width, points * 2, i => i % 2 == 0 ? 1 : 1 / ratio);
+
+    public static ShapePath RegularPolygon(float width, int sides) => Around(width, sides, _ => 1);
+
+    /// <summary>Corners on a circle of diameter width, the first straight up, clockwise.</summary>
+    static ShapePath Around(float width, int corners, Func<int, float> reach) =>
+        new(Enumerable.Range(0, corners).Select(i =>
+        {
+            float angle = -MathF.PI / 2 + i * 2 * MathF.PI / corners, r = width / 2 * reach(i);
+            return new V(width / 2 + MathF.Cos(angle) * r, width / 2 + MathF.Sin(angle) * r);
+        }).ToList());
+
+    public static VectorFigure FromPath(ShapePath path, string name) =>
+        new() { Name = name, Closed = true, Nodes = path.Corners.Select(Anchor.At).ToList() };
+
+    /// <summary>Spreads count LEDs, numbered from 1, evenly around the figure.</summary>
+    public static void FitLedCount(VectorFigure figure, int count)
+    {
+        figure.Leds = Enumerable.Range(1, count).Select(n => new LedPoint { Number = n }).ToList();
+        figure.Rebuild();
+    }
+
+    public static void FitSpacing(VectorFigure figure, float spacing) =>
+        FitLedCount(figure, FigureFactory.CountBySpacing(figure, spacing));
+}
+
+/// <summary>Tells a double tap: a second press soon enough and near enough to the first.</summary>
+public sealed class DoubleTapTracker
+{
+    const long Window = 400;
+    V? previous;
+    long at;
+
+    /// <summary>True for the second press of a pair; that press does not start another pair.</summary>
+    public bool Press(V position, long now, float tolerance)
+    {
+        bool twice = previous is { } first && now - at <= Window && (position - first).Length <= tolerance;
+        previous = twice ? null : position;
+        at = now;
+        return twice;
+    }
+
+    public void Reset() => previous = null;
+}

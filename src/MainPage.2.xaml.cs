@@ -290,8 +290,14 @@ public partial class MainPage
         }
         catch (Exception ex) { Refresh("No se pudo guardar: " + ex.Message); return false; }
     }
+#if WINDOWS
     bool KeyboardShift() => (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
     bool KeyboardAlt() => (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Menu) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
+#else
+    // Without a platform keyboard no modifier key is held.
+    bool KeyboardShift() => false;
+    bool KeyboardAlt() => false;
+#endif
     void BuildProjectRail(VerticalStackLayout rail)
     {
         ((Layout)rail).Children.Add(Heading("MATRIZ PRINCIPAL"));

@@ -46,7 +46,7 @@ public partial class MainPage : ContentPage
     private Picker userLibrary = new() { AutomationId = "user-content" };
     private Label libraryInfo = Text("", 11);
     private GraphicsView libraryPreview = new() { HeightRequest = 100 };
-    private LibraryCatalog builtInLibrary = LibraryCatalog.BuiltIns();
+    private List<LibraryItem> builtInLibrary = LibraryCatalog.BuiltIns();
     private LibraryCatalog userCatalog = new();
     private string libraryPath = Path.Combine(FileSystem.AppDataDirectory, "parcheo-library-v1.json");
     /// <summary>

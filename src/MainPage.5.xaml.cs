@@ -248,7 +248,7 @@ public partial class MainPage
             marqueeEnd = position;
             // The selection is rebuilt from the base on every move, so shrinking the marquee
             // deselects figures again.
-            SetSelection(marqueeBase.Concat(document.Figures.Where(f => LayoutEditing.Intersects(f, marqueeStart, marqueeEnd))));
+            SetSelection(marqueeBase.Concat(document.Figures.Where(f => SelectionEditing.Intersects(f, marqueeStart, marqueeEnd))));
             Refresh(); return;
         }
         if (!dragging) return;

@@ -178,9 +178,9 @@ public partial class MainPage
         var bounds = SelectionEditing.Bounds([f]);
         // In block mode the position snaps down to a cell and the size counts cells inclusively.
         // Bounds 2.0–5.0 give position 2 and size 4.
-        if (!blockMode) return (bounds.min, bounds.max - bounds.min);
-        var min = new V(MathF.Floor(bounds.min.X), MathF.Floor(bounds.min.Y));
-        var max = new V(MathF.Round(bounds.max.X - bounds.min.X) + 1, MathF.Round(bounds.max.Y - bounds.min.Y) + 1);
+        if (!blockMode) return (bounds.Min, bounds.Max - bounds.Min);
+        var min = new V(MathF.Floor(bounds.Min.X), MathF.Floor(bounds.Min.Y));
+        var max = new V(MathF.Round(bounds.Max.X - bounds.Min.X) + 1, MathF.Round(bounds.Max.Y - bounds.Min.Y) + 1);
         return (min, max);
     }
     void SyncObjectProperties()
@@ -322,6 +322,7 @@ public partial class MainPage
     }
     internal static async Task RegisterDesktopFiles()
     {
+#if WINDOWS
         try
         {
             // Prefer the installed application; launches through dotnet.exe
@@ -357,6 +358,10 @@ public partial class MainPage
             NotifyAssociationChanged(0x08000000, 0, 0, 0);
         }
         catch { }
+#else
+        // Only Windows keeps file associations in a registry; elsewhere there is nothing to register.
+        await Task.CompletedTask;
+#endif
     }
     internal async Task OpenDocumentPath(string path, bool reportError = false)
     {

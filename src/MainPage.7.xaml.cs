@@ -2,11 +2,13 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Runtime.InteropServices;
+#if WINDOWS
 using UI = Microsoft.UI.Xaml;
 using WinUi = Microsoft.UI;
 using UiControls = Microsoft.UI.Xaml.Controls;
 using Windows.Foundation;
 using Windows.System;
+#endif
 
 namespace parcheo;
 
@@ -179,11 +181,11 @@ public partial class MainPage : ContentPage
             if (editing is not null)
             {
                 var box = SelectionEditing.Bounds(new[] { editing });
-                spec.Width = Math.Max(1, box.max.X - box.min.X);
-                spec.Height = Math.Max(1, box.max.Y - box.min.Y);
+                spec.Width = Math.Max(1, box.Max.X - box.Min.X);
+                spec.Height = Math.Max(1, box.Max.Y - box.Min.Y);
                 // Points are rebased to the bounding box so the editor works in local coordinates.
                 // With a box min of (100,40), an LED at (130,55) becomes (30,15).
-                spec.Points = editing.Leds.Select(p => new V(p.X - box.min.X, p.Y - box.min.Y)).ToList();
+                spec.Points = editing.Leds.Select(p => new V(p.X - box.Min.X, p.Y - box.Min.Y)).ToList();
                 spec.Count = spec.Points.Count;
                 // Breaks holds the indices of LEDs marked BreakAfter, and apply turns those
                 // indices back into flags.
@@ -246,7 +248,7 @@ public partial class MainPage : ContentPage
                         var box = SelectionEditing.Bounds(new[] { editing });
                         // Moves the editor's local coordinates back to document space by the
                         // bounding-box origin that was subtracted when the editor opened.
-                        figure.Transform(p => p + box.min);
+                        figure.Transform(p => p + box.Min);
                         // The figure being replaced is excluded, so it cannot count as overlapping
                         // itself.
                         if (!document.AllowOverlap && PatchPlacement.Overlaps(document, new[] { figure }, new[] { editing })) throw new InvalidDataException("Las letras se superponen con otros LEDs.");
@@ -300,7 +302,7 @@ public partial class MainPage : ContentPage
             var b = SelectionEditing.Bounds(d.Figures);
             // The +1 and the floor of 1 avoid dividing by zero when there is a single LED. LEDs at
             // x 0..99 give w = 100.
-            float w = Math.Max(1, b.max.X - b.min.X + 1), h = Math.Max(1, b.max.Y - b.min.Y + 1);
+            float w = Math.Max(1, b.Max.X - b.Min.X + 1), h = Math.Max(1, b.Max.Y - b.Min.Y + 1);
             // Leaves an 8-unit margin on each side. The 20-unit check above keeps both divisors
             // positive.
             float scale = Math.Min((area.Width - 16) / w, (area.Height - 16) / h);
@@ -309,18 +311,19 @@ public partial class MainPage : ContentPage
             foreach (var p in d.Figures.SelectMany(f => f.Leds))
             {
                 // The +.5 places each LED at the centre of its unit cell.
-                var v = offset + new V(p.X - b.min.X + .5f, p.Y - b.min.Y + .5f) * scale;
+                var v = offset + new V(p.X - b.Min.X + .5f, p.Y - b.Min.Y + .5f) * scale;
                 // The radius is 30% of one cell, clamped to between 1 and 4.
                 c.FillCircle(v.X, v.Y, Math.Clamp(scale * .3f, 1, 4));
             }
         }
     }
-    sealed partial class Renderer(MainPage page) : IDrawable
+    sealed partial class Renderer(MainPage xn) : IDrawable
     {
 
     }
 
-    void AddShortcut(VirtualKey key, VirtualKeyModifiers mods, Action action, bool protectText = true)
+#if WINDOWS
+    void Add(VirtualKey key, VirtualKeyModifiers mods, Action action, bool protectText = true)
     {
         var accelerator = new UI.Input.KeyboardAccelerator { Key = key, Modifiers = mods };
         accelerator.Invoked += (_, e) =>
@@ -339,6 +342,7 @@ public partial class MainPage : ContentPage
         keyboardRoot!.KeyboardAccelerators.Add(accelerator);
         accelerators.Add(accelerator);
     }
+#endif
     void WatchPreferences(object a, EventArgs b) => UiPreferences.Watch(this);
     void ReinstallMouse(object a, EventArgs b) => InstallMouse();
     void CanvasTouchStarted(object a, TouchEventArgs e) => Start(e.Touches);

@@ -173,6 +173,11 @@ public partial class MainPage
     sealed class ShapePatchPreview : IDrawable
     {
         public VectorFigure Figure;
+        /// <summary>The LEDs to show, joined as the closed outline they follow.</summary>
+        public List<LedPoint> Points { set => Figure = new VectorFigure { Closed = true, Nodes = value.Select(p => Anchor.At(new V(p.X, p.Y))).ToList(), Leds = value }; }
+        /// <summary>The width and height typed in the dialog.</summary>
+        public float X { get; set; }
+        public float Y { get; set; }
         public void Draw(ICanvas c, RectF area)
         {
             c.FillColor = Color.FromArgb("#090F19"); c.FillRectangle(area);

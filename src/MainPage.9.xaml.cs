@@ -5,7 +5,7 @@ using Windows.Storage.Pickers;
 namespace parcheo;
 public partial class MainPage : ContentPage
 {
-    enum Tool { Select, Node, Cut, Pencil, Circle, Ellipse, Line, StartLed }
+    enum Tool { Select, Node, Cut, Pencil, Circle, Ellipse, Line, StartLed, Image }
 #if WINDOWS
     async Task ExportLibrary()
     {
@@ -34,6 +34,24 @@ public partial class MainPage : ContentPage
         WinRT.Interop.InitializeWithWindow.Initialize(picker,WinRT.Interop.WindowNative.GetWindowHandle(window));
         return (await picker.PickSaveFileAsync())?.Path;
     }
+#else
+    // MAUI has no save picker off Windows, so the path is asked, starting in the app's folder.
+    async Task<string?> AskSavePath(string file) => await DisplayPromptAsync("Guardar como", "Ruta del archivo", "Guardar",
+        initialValue: Path.Combine(FileSystem.AppDataDirectory, file));
+    async Task ExportLibrary()
+    {
+        if(libraryBusy) return; libraryBusy=true;
+        try
+        {
+            if(userCatalog.Items.Count==0){Refresh("Guarda primero un módulo en la librería de usuario.");return;}
+            var path=await AskSavePath("Mi librería DRARIZA.pxlib"); if(string.IsNullOrWhiteSpace(path)) return;
+            await File.WriteAllTextAsync(path,JsonSerializer.Serialize(userCatalog,new JsonSerializerOptions{WriteIndented=true}));
+            Refresh("Librería exportada.");
+        }
+        catch(Exception ex){Refresh("No se pudo exportar: "+ex.Message);}
+        finally{libraryBusy=false;}
+    }
+    Task<string?> PickSavePath() => AskSavePath((document.Name=="Sin título"?"Mi parcheo":document.Name)+".xrcn");
 #endif
 }
 public static class BlockEditing

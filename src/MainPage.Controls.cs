@@ -2,6 +2,7 @@ namespace parcheo;
 /// <summary> Mapa de teclado nativo unificado. </summary>
 public partial class MainPage
 {
+#if WINDOWS
 /// <summary> Instala los atajos de teclado nativos. </summary>
 void InstallKeyboard()
 {
@@ -38,15 +39,19 @@ void RemoveKeyboard()
     if(keyboardRoot is not null)foreach(var a in accelerators)keyboardRoot.KeyboardAccelerators.Remove(a);
     accelerators.Clear();keyboardRoot=null;
 }
+#endif
 /// <summary> Devuelve el teclado nativo al editor. </summary>
 void FocusEditor()
 {
     // Text fields give up focus so the canvas, or the Select button, can take it.
     foreach(var entry in new[]{count,first,scale,angle,spacing,ledAddress,figureCount,areaWidth,areaHeight,gridSpacing,matrixColumns,matrixRows,matrixX,matrixY,matrixPitchX,matrixPitchY,editMatrixColumns,editMatrixRows,positionX,positionY,shapeWidth,shapeHeight})entry.Unfocus();
+#if WINDOWS
     var canvasView=canvas.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Control;
     if(canvasView is not null)canvasView.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
     else if(tools.TryGetValue(Tool.Select,out var selectButton)&&selectButton.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Control selectView)selectView.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
+#endif
 }
+#if WINDOWS
 /// <summary> Comprueba si el centro permanece físicamente pulsado. </summary>
 bool MiddleMouseDown()
 {
@@ -123,6 +128,14 @@ void MouseReleased(object sender,Microsoft.UI.Xaml.Input.PointerRoutedEventArgs 
 {
     if(!mousePanning)return;mousePanning=false;mouseCanvas?.ReleasePointerCapture(e.Pointer);e.Handled=true;Refresh();
 }
+#else
+// Without a platform there are no keyboard accelerators, no mouse wheel and no middle button.
+void InstallKeyboard() { }
+void RemoveKeyboard() { }
+bool MiddleMouseDown() => false;
+void InstallMouse() { }
+void RemoveMouse() { }
+#endif
 /// <summary> Amplía o reduce manteniendo fijo el punto señalado. </summary>
 void ZoomAt(V screenPoint,float wheelSteps)
 {

@@ -100,6 +100,11 @@ public partial class MainPage : ContentPage
 
     public void SaveSession() => Persist();
 
+    /// <summary>
+    /// An edit that went straight into the document: it is saved with the session like any other.
+    /// </summary>
+    private void MarkDirty() => Persist();
+
     private void Persist()
     {
         // The revision counts every persist attempt, including ones whose write fails.
@@ -350,8 +355,8 @@ public partial class MainPage : ContentPage
             // In block mode, size is set through the width and height fields instead of scaling
             // points. For example, 7 at 10 % rounds to 1, and the Max keeps it from reaching 0.
             // MathF.Round rounds halves to even, so 2.5 gives 2.
-            var width = Math.Max(1, MathF.Round(box.Max.X * value / 100)).ToString();
-            var height = Math.Max(1, MathF.Round(box.Max.Y * value / 100)).ToString();
+            var width = Math.Max(1, MathF.Round(box.size.X * value / 100)).ToString();
+            var height = Math.Max(1, MathF.Round(box.size.Y * value / 100)).ToString();
             shapeWidth.Text = width; shapeHeight.Text = height;
             ApplyObjectProperties();
             return;

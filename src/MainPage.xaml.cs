@@ -11,36 +11,19 @@ public partial class MainPage : ContentPage
     /// bottom-left.
     /// </summary>
     int resizeCorner;
-    readonly Entry editMatrixColumns;
-    readonly Entry editMatrixRows;
-    readonly Picker editMatrixRoute;
-    readonly Picker editMatrixAxis;
-    readonly VerticalStackLayout matrixEditor;
     bool syncMatrixEditor;
     /// <summary>
     /// Bumped on every sync and keystroke so stale delayed edits can tell they are outdated.
     /// </summary>
     int matrixEditRevision;
-    string? matrixEditorKey;
-    readonly Picker chipType;
     bool syncingChip;
-    readonly Picker dmxType;
-    readonly Picker dmxMono;
     View? dmxTypeField;
     View? dmxMonoField;
     View? colorOrderField;
-    readonly Picker colorOrder;
-    readonly Label outputChipTitle;
     V? lastCanvasPointer;
     PatchDocument? pendingPaste;
-    readonly HorizontalStackLayout bottomTools;
     HorizontalStackLayout primaryTools;
-    readonly HashSet<VectorFigure> selectedFigures = [];
     VectorFigure? primary;
-    readonly Switch multiSelect;
-    readonly Entry areaWidth;
-    readonly Entry areaHeight;
-    readonly Label documentTitle;
     Button? copyButton;
     Button? pasteButton;
     Button? deleteButton;
@@ -48,161 +31,84 @@ public partial class MainPage : ContentPage
     bool marquee;
     V marqueeStart;
     V marqueeEnd;
-    HashSet<VectorFigure>? marqueeBase;
     V? customPivot;
     float? rotationReadout;
-    readonly Dictionary<VectorFigure, VectorFigure> dragCopies = new();
-    string? savedSnapshot;
-    string? currentFile;
     bool fileBusy;
     const string ClipboardPrefix = "PARCHEO-FIGURES-V1\n";
     V? pivotBeforeDrag;
+#if WINDOWS
     Microsoft.UI.Xaml.UIElement? keyboardRoot;
     readonly List<Microsoft.UI.Xaml.Input.KeyboardAccelerator> accelerators = new();
+#endif
     V panOffset;
     V previousMouse;
     bool mousePanning;
+#if WINDOWS
     Microsoft.UI.Xaml.UIElement? mouseCanvas;
-    List<VectorFigure>? movingFigures;
+#endif
     DragCollisionIndex? dragCollision;
-    (V, V) dragBounds;
+    (V min, V max) dragBounds;
     V dragTranslation;
     List<(VectorFigure, LedPoint)>? dragWireOrder;
     PointF? pendingDragPoint;
     bool dragFrameScheduled;
     bool blockMode;
-    bool gridVisible;
     bool syncPixelCount;
-    bool propertiesVisible;
     int pixelRevision;
     bool compactProjectPanel;
     Button? compactProjectButton;
-    readonly Entry gridSpacing;
-    readonly Label gridHint;
     Button? blocksButton;
     Button? gridButton;
     Button? propertiesButton;
     Grid? responsiveWorkspace;
     ScrollView? responsiveRail;
     ScrollView? responsiveInspector;
-    readonly Picker defaultLibrary;
-    readonly Picker userLibrary;
-    readonly Label libraryInfo;
-    readonly GraphicsView libraryPreview;
-    readonly List<LibraryItem> builtInLibrary = new();
-    LibraryCatalog? userCatalog;
     bool libraryBusy;
-    readonly string libraryPath;
     LibraryItem? displayedLibraryItem;
-    PatchDocument document;
-    readonly GraphicsView canvas;
-    readonly Entry count;
-    readonly Entry first;
-    readonly Entry scale;
-    readonly Entry angle;
-    readonly Entry spacing;
-    readonly Entry ledAddress;
-    readonly Picker output;
-    readonly Switch linkedTangents;
     int bendSegment;
     float bendT;
-    readonly Switch numbers;
-    readonly Switch automaticCount;
-    readonly Switch continuity;
-    readonly Switch showWires;
     VectorFigure? draft;
     V drawStart;
-    readonly Entry figureCount;
-    readonly DoubleTapTracker nodeTaps;
     VectorFigure? inspectedFigure;
-    int inspectedCount;
     V pressPoint;
-    readonly Label status;
-    readonly Label selection;
-    readonly Label toolLabel;
-    readonly Stack<string> undo = new();
-    readonly Stack<string> redo = new();
-    readonly Dictionary<Tool, Button> tools = new();
-    readonly List<V> stroke = new();
-    int selectedLed;
-    int node;
     int handle;
     bool dragging;
     bool changed;
     V last;
     Tool tool;
-    float zoom;
-    readonly string localPath;
     V pivot;
     V dragStart;
     string? dragBefore;
     bool touchZoom;
     float touchDistance;
     V touchCenter;
-    readonly Picker matrixOutput;
-    readonly Picker matrixChip;
-    readonly Picker matrixOrder;
-    readonly Picker matrixMono;
     View? matrixOrderField;
     View? matrixMonoField;
     bool syncingMatrixTarget;
-    readonly Picker outputCount;
-    readonly VerticalStackLayout outputMeters;
     bool syncOutputs;
     bool suppressAreaChanges;
     int areaRevision;
-    string? meterKey;
-    readonly Entry matrixColumns;
-    readonly Entry matrixRows;
-    readonly Entry matrixPitchX;
-    readonly Entry matrixPitchY;
-    readonly Entry matrixX;
-    readonly Entry matrixY;
-    readonly Slider matrixGapX;
-    readonly Slider matrixGapY;
-    readonly Label matrixGapXValue;
-    readonly Label matrixGapYValue;
     Button? matrixBlocksButton;
-    readonly Switch matrixSnake;
-    readonly Picker matrixCorner;
-    readonly Picker matrixAxis;
-    readonly Switch fitMatrix;
-    readonly VerticalStackLayout matrixPanel;
-    readonly Label matrixSummary;
     int matrixStartPosition;
     bool placingMatrix;
     ContentPage? matrixPopup;
-    readonly GraphicsView matrixPreview;
-    readonly Label matrixPopupStatus;
     bool updatingPreview;
-    readonly Entry positionX;
-    readonly Entry positionY;
-    readonly Entry shapeWidth;
-    readonly Entry shapeHeight;
-    readonly VerticalStackLayout objectProperties;
-    readonly Picker figureOutput;
     bool syncingFigureOutput;
-    readonly Label coordinateDetails;
-    readonly Grid toolGrid;
     int toolIndex;
     int propertiesRevision;
     bool syncingProperties;
-    bool rulersVisible;
-    string? propertiesKey;
     Button? rulersButton;
-    readonly Switch lockFigure;
-    readonly Switch allowOverlap;
     bool syncingProtection;
     bool desktopFilesReady;
     bool shapePopupOpen;
-    readonly VerticalStackLayout textProperties;
-    readonly Label textDescription;
     bool textPopupOpen;
     /// <summary>
     /// Win32 shell notification, used to tell the shell that file associations changed.
     /// </summary>
+#if WINDOWS
     [DllImport("shell32.dll", EntryPoint = "SHChangeNotify")]
     static extern void NotifyAssociationChanged(uint eventId, uint flags, nint item1, nint item2);
+#endif
     /// <summary>
     /// Resizes the one dragged block figure by whole cells. resizeCorner 0 and 3 move the left edge
     /// and 1 and 2 the right; 0 and 1 move the top and 2 and 3 the bottom. Right and bottom are

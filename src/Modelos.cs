@@ -20,6 +20,10 @@ public static class LayoutEditing
     public static float Snap(float value,float step)=>float.IsFinite(step)&&step>0 ?MathF.Round(value/step,MidpointRounding.AwayFromZero)*step :value;
     public static V Snap(V point,float step)=>new(Snap(point.X,step),Snap(point.Y,step));
     /// <summary>
+    /// Snaps to whole units, the cell edges of a block document.
+    /// </summary>
+    public static V Snap(V point)=>Snap(point,1);
+    /// <summary>
     /// The step is multiplied until lines are at least 6 units apart on screen, so step 1 at scale
     /// 2 becomes 3.
     /// </summary>

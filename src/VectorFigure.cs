@@ -208,7 +208,7 @@ public class VectorFigure
     }
 
     // Handle 1 is the incoming tangent, 2 the outgoing one, 0 the node itself.
-    public (int, int) HitControl(V point, float tolerance, int activeNode)
+    public (int Node, int Handle) HitControl(V point, float tolerance, int activeNode)
     {
         if (activeNode >= 0 && activeNode < Nodes.Count)
         {

@@ -19,7 +19,7 @@ public partial class App : Application
         {
             // Handlers act only when the window hosts a Shell.
             if (window.Page is not Shell shell) return;
-            foreach (var page in shell.Navigation.NavigationStack)
+            foreach (var page in Pages(shell))
             {
                 // Pages are handled in stack order; each panel's backgrounding is awaited before
                 // the next page.
@@ -34,7 +34,7 @@ public partial class App : Application
         window.Destroying += async (_, _) =>
         {
             if (window.Page is not Shell shell) return;
-            foreach (var page in shell.Navigation.NavigationStack)
+            foreach (var page in Pages(shell))
             {
                 if (page is ControlPanel panel)
                     await panel.SaveSession();
@@ -47,7 +47,7 @@ public partial class App : Application
         window.Resumed += (_, _) =>
         {
             if (window.Page is not Shell shell) return;
-            foreach (var page in shell.Navigation.NavigationStack)
+            foreach (var page in Pages(shell))
             {
                 // Only control panels reconnect; main pages have nothing to resume.
                 if (page is ControlPanel panel)
@@ -57,4 +57,11 @@ public partial class App : Application
 
         return window;
     }
+
+    /// <summary>
+    /// The Shell's pages from the bottom: its navigation stack starts with null in place of the page
+    /// of its current content, which is the panel.
+    /// </summary>
+    static IEnumerable<Page> Pages(Shell shell) => shell.Navigation.NavigationStack
+        .Select(page => page ?? ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).Page);
 }

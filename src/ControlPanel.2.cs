@@ -46,91 +46,13 @@ public sealed partial class ControlPanel
             if (port is not null) await port.PrepareLive(CancellationToken.None);
             liveUsingUsb = port is not null;
             liveCancellation = new();
-            liveTask = RunLive(device, port, liveCancellation.Token);
+            liveTask = RunLiveNanoAsync(device!, port, liveCancellation.Token);
             port = null;
         }
         finally
         {
             port?.Dispose();
             openingLive = false;
-        }
-    }
-
-    async Task RunLive(DrarizaDevice? device, UsbPixelLink? port, CancellationToken token)
-    {
-        await Task.Yield();
-        while (!token.IsCancellationRequested && LivePanelAvailable)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(
-                    Uri.UnescapeDataString((await panel.EvaluateJavaScriptAsync(
-                        "encodeURIComponent(JSON.stringify(window.exportState()))")).Trim().Trim('"')));
-                var effects = doc.RootElement;
-                var livePixels = editor?.LivePixels(effects.GetProperty("figures"));
-                await panel.EvaluateJavaScriptAsync("window.liveStatus?.(" +
-                    "editor?.CanReadLivePixels===true?'Editor LIVE':'Vista exacta LIVE')");
-                var chipsEvaluated = await panel.EvaluateJavaScriptAsync(
-                    "JSON.stringify('firmwareChips' in window ? window.firmwareChips : null)");
-                var chips = JsonSerializer.Deserialize<string[]>(chipsEvaluated.Trim().Trim('"'));
-                var frames = ArtNet.Frames(effects, true, chips, livePixels: livePixels);
-                if (port is not null)
-                {
-                    var assignments = editor?.OutputAssignments();
-                    Dictionary<string, int[]> counts = [];
-                    Dictionary<string, PixelOutputSettings> settings = [];
-                    foreach (var pair in frames)
-                    {
-                        if (pair.Key is "dmx" or "dmx2") continue;
-                        var leds = DrarizaDocuments.Leds(effects, pair.Key);
-                        if (leds is null || leds.Count == 0) continue;
-                        PixelOutputSettings assigned;
-                        if (assignments is null || !assignments.TryGetValue(pair.Key, out assigned!))
-                        {
-                            status.Text = "No hay una salida USB definida para " + pair.Key.ToUpperInvariant();
-                            await StopLive();
-                            break;
-                        }
-                        var values = new int[assigned.Channels];
-                        foreach (var led in leds)
-                        {
-                            if (led.Number < 1 || led.Output.Length < 3) continue;
-                            var separator = led.Output.LastIndexOf(':');
-                            var match = assigned.Destination == separator + 2 &&
-                                int.TryParse(led.Output.AsSpan(0, Math.Max(0, separator)), out var universe) &&
-                                universe - 1 == assigned.Universe;
-                            if (!match) continue;
-                            int index = led.Number - 1;
-                            if (index >= values.Length)
-                            {
-                                status.Text = "Los números LED del patch exceden la capacidad física " +
-                                    "de la salida USB asignada.";
-                                await StopLive();
-                                break;
-                            }
-                            values[index]++;
-                        }
-                        counts[pair.Key] = values;
-                        settings[pair.Key] = assigned;
-                    }
-                    await port.SendPixelFrames(counts, settings, frames, token);
-                }
-                else
-                    await device!.SendFrames(frames);
-            }
-            catch (Exception ex) when (!token.IsCancellationRequested)
-            {
-                if (device is not null && EventDevice.MatchesPhysicalFault(device.Id, ex.Message))
-                {
-                    _ = ReconnectPhysicalDevice(device, ex.Message + " Intentando recuperar por WiFi.");
-                    break;
-                }
-                if (liveUsingUsb) { await StopLive(); break; }
-                status.Text = ex.Message;
-                await panel.EvaluateJavaScriptAsync(
-                    "window.liveStatus?.(" + JsonSerializer.Serialize(ex.Message) + ")");
-            }
-            try { await Task.Delay(100, token); } catch (TaskCanceledException) { break; }
         }
     }
 
@@ -290,12 +212,12 @@ public sealed partial class ControlPanel
             if (sender == theme)
             {
                 if (theme.SelectedIndex < 0) return;
-                UiPreferences.Theme = themes[theme.SelectedIndex];
+                UiPreferences.Save(themes[theme.SelectedIndex], UiPreferences.Language);
                 await ApplyPreferences();
                 return;
             }
             if (language.SelectedIndex < 0) return;
-            UiPreferences.Language = languages[language.SelectedIndex];
+            UiPreferences.Save(UiPreferences.Theme, languages[language.SelectedIndex]);
             await ApplyPreferences();
             syncing = true; theme.Title = UiPreferences.T("Apariencia");
             theme.ItemsSource = new[] { UiPreferences.T("Oscuro"), UiPreferences.T("Claro"),
@@ -345,7 +267,7 @@ public sealed partial class ControlPanel
             grid.Children.Remove(oldPanel);
             try { oldPanel.Handler?.DisconnectHandler(); } catch { }
             panel = new WebView { BackgroundColor = Color.FromArgb("#06101b") };
-            panel.Navigating += Navigate;
+            panel.Navigating += OnNavigating;
             panel.HandlerChanged += (_, _) => InstallPanelRecovery();
             grid.Children.Insert(0, panel);
             loading = true;
@@ -359,72 +281,8 @@ public sealed partial class ControlPanel
         finally { recoveringView = false; }
     }
 
-    Task SaveDevice() => ManageDeviceScenes();
-    Task PlayDeviceList() => ManageDeviceScenes();
-
-    async Task ManageDeviceScenes()
-    {
-        var choice = await DisplayActionSheetAsync("Interfaces en el escenario",
-            "Cancelar", null, ["Guardar este proyecto", "Reproducir un proyecto"]);
-        if (choice == "Guardar este proyecto")
-        {
-            await SaveScene(unlocked: true);
-            return;
-        }
-        if (choice != "Reproducir un proyecto") return;
-        List<InterfaceScenes> targets = [];
-        foreach (var assignment in DeviceBinding.Load())
-        {
-            if (assignment.Device.MissingIdentity()) continue;
-            InterfaceScenes target;
-            try { target = await ReadInterfaceScenes(assignment); }
-            catch (Exception ex) { target = new(assignment, [], 0, 0, 0, ex.Message); }
-            if (target.Scenes.Length + (target.Offline ? 1 : 0) > 0 || target.Error is not null)
-                targets.Add(target);
-        }
-        if (targets.Count == 0)
-        {
-            if (!await DisplayAlertAsync("Reproducir un proyecto",
-                "No hay interfaces con escenas. ¿Buscar interfaces en esta red ahora?",
-                "Buscar", "Cancelar")) return;
-            await FindDevicesOnNetwork(auto: false);
-            return;
-        }
-        Dictionary<int, StoredScene> selected = [];
-        while (true)
-        {
-            var labels = new List<string>();
-            Dictionary<string, StoredScene> scenes = [];
-            foreach (var target in targets)
-            {
-                var number = target.Assignment.Number;
-                var offline = target.Offline ? "offline · " : "";
-                var state = target.Error is null
-                    ? $"{FormatBytes(target.UsedBytes)} / {FormatBytes(target.Capacity)}"
-                    : target.Error;
-                var header = $"Interfaz {number} · {target.Assignment.Device.DisplayName} · {offline}{state}";
-                labels.Add(header);
-                foreach (var scene in target.Scenes)
-                {
-                    if (scene.Slot == target.PlayingSlot) continue;
-                    var label = (selected.ContainsKey(number) && selected[number].Slot == scene.Slot ? "✓ " : "") +
-                        "   " + SceneLabel(scene);
-                    labels.Add(label); scenes[label] = scene;
-                }
-            }
-            if (selected.Count > 0) labels.Add($"=== Play Project con {selected.Count} interfaz(es) ===");
-            var choice2 = await DisplayActionSheetAsync("Reproducir proyectos", "Cancelar", null, labels.ToArray());
-            if (choice2 == "Cancelar" || choice2 is null) break;
-            if (choice2.StartsWith("===")) { await PlayMappedScenes(targets, selected); break; }
-            if (!scenes.TryGetValue(choice2, out var pick)) continue;
-            var owner = targets.Single(t => t.Scenes.Contains(pick));
-            var ownerNumber = owner.Assignment.Number;
-            bool already = selected.ContainsKey(ownerNumber) && selected[ownerNumber].Slot == pick.Slot;
-            if (already) selected.Remove(ownerNumber);
-            else foreach (var key in selected.Where(p => SameDevice(targets.Single(t => t.Assignment.Number == p.Key).Assignment.Device, owner.Assignment.Device)).Select(p => p.Key).ToArray()) selected.Remove(key);
-            if (!already) selected[ownerNumber] = pick;
-        }
-    }
+    Task SaveDevice() => ManageDeviceScenesAsync();
+    Task PlayDeviceList() => ManageDeviceScenesAsync();
 
     static async Task VerifyInterface(DeviceBinding.Assignment assignment)
     {
@@ -445,7 +303,7 @@ public sealed partial class ControlPanel
                 e.GetProperty("name").GetString() ?? "Cue List",
                 e.GetProperty("id").GetString() ?? "",
                 e.GetProperty("bytes").GetInt64(),
-                true))
+                true) { Saved = e.GetProperty("saved").GetDateTime(), Cues = e.GetProperty("cues").EnumerateArray().Select(c => c.GetString() ?? "").ToArray() })
             .ToArray();
         return new(assignment, scenes, root.GetProperty("availableBytes").GetInt64(),
             root.GetProperty("capacityBytes").GetInt64(), root.GetProperty("playingSlot").GetInt32());
@@ -515,7 +373,7 @@ public sealed partial class ControlPanel
                 liveUsingUsb = true;
                 activeUsbId = candidate.Id;
                 liveUsbName = desktopUsbName;
-                liveCancellation = new(); liveTask = RunLive(null, port, liveCancellation.Token);
+                liveCancellation = new(); liveTask = RunLiveNanoAsync(null!, port, liveCancellation.Token);
                 port = null; await PublishDevice();
                 break;
             }
@@ -566,102 +424,5 @@ public sealed partial class ControlPanel
             await SetPatch(); await SaveState();
         }
         finally { showBusy = false; }
-    }
-
-    async Task SaveShow(bool asNew)
-    {
-        if (showBusy) return; showBusy = true;
-        try {
-        bool microphoneWasActive = microphone is not null;
-        if (microphoneWasActive) StopMicrophone();
-        if (string.IsNullOrEmpty(showPath)) asNew = true;
-        var type = asNew ? "showexp" : ShowExportTypeFor(FormatUsesExportEncryption(showPath!.ToLowerInvariant())
-            ? showPath[^7..]
-            : Path.GetExtension(showPath).ToLowerInvariant());
-        var password = await DisplayPromptAsync("Proyecto", "Contraseña (mínimo 5). Déjala vacía para abrir sin cambiar la actual.", UiPreferences.T("Aceptar"), UiPreferences.T("Cancelar"),
-            keyboard: Microsoft.Maui.Keyboard.Text);
-        if (password is null) return;
-        var cancellation = new CancellationTokenSource();
-        var progress = new ShowRequestProgressPage((Element)this, cancellation.Cancel);
-        await Navigation.PushModalAsync(progress);
-        await Task.Yield(); await Task.Delay(120);
-        string json;
-        try
-        {
-        progress.SetPhase("Guardando la copia actual");
-        await SaveState();
-        var exportPassword = ExportPasswordForSave(password, asNew ? type : null);
-        var patch = PatchJson(); using var patchDoc = JsonDocument.Parse(patch);
-        var effects = await ReadEffects();
-        var settings = new ProjectSettings(
-            effects.TryGetProperty("targetFps", out var stored) && stored.ValueKind == JsonValueKind.Number
-                ? stored.GetInt32() : int.TryParse(framesPerSecond.Text, out var typed) ? typed : 30,
-            Microsoft.Maui.Storage.Preferences.Default.Get(LiveSettingsKey, true),
-            editor?.ColorProfile.TargetProfile ?? ColorProfile.Rec709,
-            editor?.ColorProfile.WhiteWebColor ?? "#fff4e5",
-            ShowDocuments.SerialChipSelections(effects),
-            DisplayUnit.Current);
-        HashSet<string> keyBuffer = [];
-        ShowDocuments.CollectMedia(patchDoc.RootElement, keyBuffer);
-        Dictionary<string, string> media = [];
-        long mediaBytes = 0;
-        const long mediaBudget = 2L * 1024 * 1024 * 1024;
-        var keys = keyBuffer.ToArray();
-        await progress.Start(status, keys.Length);
-        string result;
-        try { result = await panel.EvaluateJavaScriptAsync(
-            $"(async()=>JSON.stringify(await window.mediaPayloads({JsonSerializer.Serialize(keys)})))()");
-        }
-        catch (Exception ex)
-        {
-            var path = Path.Combine(FileSystem.AppDataDirectory, "parcheo-panel-trace.txt");
-            await File.AppendAllTextAsync(path, DateTime.UtcNow.ToString("O") + " " + ex + Environment.NewLine);
-            throw new InvalidOperationException(
-                "La vista de efectos se está recuperando. No se perdió el proyecto; espera un segundo y vuelve a guardar.");
-        }
-        using var docs = JsonDocument.Parse(Uri.UnescapeDataString(result.Trim().Trim('"')));
-        var failed = docs.RootElement.TryGetProperty("error", out var error)
-            ? error.GetString() : null;
-        if (failed is not null) throw new InvalidDataException(failed);
-        var payloads = docs.RootElement.GetProperty("payloads");
-        for (int index = 0; index < keys.Length; index++)
-        {
-            var key = keys[index];
-            var data = payloads.GetProperty(key).GetString();
-            if (string.IsNullOrWhiteSpace(data)) continue;
-            var bytes = (long)data.Length / 4 * 3;
-            if (media.Count >= ShowDocuments.MaxEmbeddedMedia || mediaBytes + bytes > mediaBudget)
-                throw new InvalidDataException("Demasiados archivos multimedia para guardar en este proyecto; reduce o comprime algunos.");
-            media[key] = data;
-            mediaBytes += bytes;
-            var left = keys.Length - index - 1;
-            await progress.MediaSaved(bytes, left);
-        }
-        keyBuffer.RemoveWhere(key => media.ContainsKey(key) || UsesFigureKey.IsMatch("\"" + key + "\""));
-        if (keyBuffer.Count > 0)
-            throw new InvalidDataException("Faltan multimedia en: " + string.Join(", ", keyBuffer.Take(6)));
-        json = ShowDocuments.WriteLegacy(JsonSerializer.Serialize(new
-        {
-            format = ShowDocuments.Format, version = ShowDocuments.Version,
-            patch = patchDoc.RootElement, effects, media, settings
-        }), patch, password);
-        await progress.WritingZip();
-        await CompleteShowSave(showPath, json, asNew, type, progress, exportPassword);
-        }
-        finally {
-            progress.Dismiss();
-            Focus();
-            microphonePane.RequestFocus();
-        }
-        }
-        catch (Exception ex) {
-            status.Text = AppErrors.Message("guardar", ex);
-        }
-        finally { showBusy = false; }
-    }
-
-    static void CollectMedia(JsonElement item, HashSet<string> keys)
-    {
-        DrarizaDocuments.CollectMedia(item, keys);
     }
 }

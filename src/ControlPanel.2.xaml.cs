@@ -8,7 +8,7 @@ namespace parcheo;
 public sealed partial class ControlPanel : ContentPage
 {
 	// MARK: - Escenas: guarda la Cue List actual en E{ranura}.
-	private async Task SaveToBoardAsync(string device, int slot, string? selectedCueId, int outputOffset, string? exportOrigin)
+	private async Task SaveDeviceScene(DrarizaDevice device, int slot, string? selectedCueId, int outputOffset, string? exportOrigin)
 	{
 		// A non-null transfer page means another save is still running.
 		if (transferPage is not null)

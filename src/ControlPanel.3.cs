@@ -207,10 +207,12 @@ public sealed partial class ControlPanel : ContentPage
         else if (node.ValueKind == JsonValueKind.Array)
             foreach (var child in node.EnumerateArray()) CollectMedia(child, references);
     }
+#if WINDOWS
     void ProcessFailed(Microsoft.Web.WebView2.Core.CoreWebView2? _, Microsoft.Web.WebView2.Core.CoreWebView2ProcessFailedEventArgs __)
     {
         MainThread.BeginInvokeOnMainThread(async () => await RecoverPanel());
     }
+#endif
 
     FileInfo MediaFile(string key)
     {
@@ -243,5 +245,9 @@ public sealed partial class ControlPanel : ContentPage
         public void Dispose() => Stream?.Dispose();
     }
     sealed record InterfaceScenes(DeviceBinding.Assignment Assignment, StoredScene[] Scenes,
-                                  long Free, long Capacity, int Playing);
+                                  long Free, long Capacity, int Playing)
+    {
+        /// <summary>A board that cannot tell what it plays reports a negative slot.</summary>
+        public bool BackendKnown => Playing >= 0;
+    }
 }

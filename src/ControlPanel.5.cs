@@ -5,7 +5,9 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
+#endif
 
 namespace parcheo;
 
@@ -83,10 +85,10 @@ public sealed partial class ControlPanel : ContentPage
                     await OpenShow(null);
                     break;
                 case "saveshow":
-                    await SaveShow(false);
+                    await Save(false);
                     break;
                 case "saveasshow":
-                    await SaveShow(true);
+                    await Save(true);
                     break;
                 case "network":
                     await Navigation.PushAsync(new LocalNetworkPage());

@@ -16,11 +16,17 @@ public sealed partial class ControlPanel : ContentPage
             string path = showPath;
             if (asNew || string.IsNullOrEmpty(path))
             {
+#if WINDOWS
                 var picker = new Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = "Mi proyecto DRARIZA" };
                 picker.FileTypeChoices.Add("Proyecto DRARIZA", [".xrcshow"]);
                 if (Window?.Handler?.PlatformView is not Microsoft.UI.Xaml.Window uiWindow) return;
                 WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(uiWindow));
                 path = (await picker.PickSaveFileAsync())?.Path;
+#else
+                // MAUI has no save picker off Windows, so the path is asked, starting in the app's folder.
+                path = await DisplayPromptAsync("Guardar proyecto", "Ruta del archivo .xrcshow", "Guardar",
+                    initialValue: Path.Combine(FileSystem.AppDataDirectory, "Mi proyecto DRARIZA.xrcshow"));
+#endif
                 if (string.IsNullOrEmpty(path)) return;
             }
             await BeginTransfer("Guardando proyecto completo");

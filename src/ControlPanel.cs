@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using DeviceBinding = parcheo.DeviceBinding;
 using PixelOutputSettings = parcheo.PixelOutputSettings;
-using PixelStreamSettings = parcheo.PixelStreamSettings;
 using VectorFigure = parcheo.VectorFigure;
 
 namespace parcheo;

@@ -7,41 +7,19 @@ namespace parcheo;
 
 public sealed partial class ControlPanel : MauiControlPanel
 {
-    async void OnClosePopup(object? _, EventArgs e) => await Navigation.PopModalAsync();
-
-    async void OnTheme(object? sender, EventArgs e)
-    {
-        // An index of -1 means nothing is selected yet.
-        if (syncing || theme.SelectedIndex < 0 || language.SelectedIndex < 0) return;
-        UiPreferences.Save(themes[theme.SelectedIndex], languages[language.SelectedIndex]);
-        await ApplyPreferences();
-        // Setting ItemsSource fires the picker's change event again; this flag makes that nested
-        // call return at the guard above.
-        syncing = true;
-        // A new ItemsSource clears the selection, so the index is saved here and restored after.
-        int selected = theme.SelectedIndex;
-        theme.ItemsSource = new[] { UiPreferences.T("Oscuro"), UiPreferences.T("Claro"), UiPreferences.T("Según el dispositivo") };
-        theme.SelectedIndex = selected;
-        theme.Title = UiPreferences.T("Apariencia");
-        language.Title = UiPreferences.T("Idioma");
-        close.Text = UiPreferences.T("Cerrar");
-        ((Label)((Layout)content).Children[0]).Text = UiPreferences.T("Preferencias");
-        popup.BackgroundColor = UiPreferences.Light ? Color.FromArgb("#edf3f8") : Color.FromArgb("#0c1926");
-        ((Label)((Layout)content).Children[0]).TextColor = UiPreferences.Light ? Colors.Black : Colors.White;
-        syncing = false;
-    }
-
+#if WINDOWS
     void WatchWebViewProcess(Microsoft.UI.Xaml.Controls.WebView2 view)
     {
         void Attach()
         {
             Microsoft.Web.WebView2.Core.CoreWebView2 core = view.CoreWebView2;
-            if (core != null) core.ProcessFailed += vc;
+            if (core != null) core.ProcessFailed += ProcessFailed;
         }
         // CoreWebView2 stays null until initialization, so the handler is attached from this
         // event.
         view.CoreWebView2Initialized += (_, _) => Attach();
     }
+#endif
 
     /// <summary>
     /// Interface 0 shows every assignment.

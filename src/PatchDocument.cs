@@ -51,6 +51,35 @@ public class PixelOutputSettings
     /// universe, so RGB gives 170 fixtures and RGBW 128.
     /// </summary>
     [JsonIgnore] public int Capacity => IsDmx ? 512 / ColorOrder.Length : OutputCapacity.PixelsPerOutput;
+    [JsonIgnore] public string GeometryKind => IsDmx ? "dmx512" : "pixel";
+    /// <summary>The signal on the wire: a DMX universe, or an LED chain at 400 or 800 kbit/s.</summary>
+    [JsonIgnore] public string Protocol => IsDmx ? "dmx512" : ChipType == "WS2811 400k" ? "ws2811-400k" : "ws2811-800k";
+    /// <summary>The key of OutputProfileCatalog: the protocol and the channels of each LED.</summary>
+    [JsonIgnore] public string Profile => $"{Protocol}:{ColorOrder.Length}";
+    [JsonIgnore] public string Name => ChipType;
+    [JsonIgnore] public string Mapping => ColorOrder;
+    /// <summary>For each channel its colour in RGBW order, so "GRBW" gives 1, 0, 2, 3.</summary>
+    [JsonIgnore] public int[] MappingTable => ColorOrder.Select(c => "RGBW".IndexOf(c)).ToArray();
+}
+
+public sealed record OutputSpec(double FrameIntervalMicroseconds);
+public sealed record OutputProfile(string Name, OutputSpec Spec);
+
+public static class OutputProfileCatalog
+{
+    /// <summary>
+    /// The time a full output takes to send one frame. An LED chain sends 8 bits per channel for
+    /// 1024 LEDs, at 1.25 µs a bit (2.5 µs at 400k), then latches for 300 µs: RGB at 800k takes
+    /// 31,020 µs. A DMX universe sends 513 slots of 44 µs after a 100 µs break and mark.
+    /// </summary>
+    public static OutputProfile For(string profile)
+    {
+        var parts = profile.Split(':');
+        int channels = int.Parse(parts[1]);
+        double interval = parts[0] == "dmx512" ? 513 * 44 + 100
+            : OutputCapacity.PixelsPerOutput * channels * 8 * (parts[0] == "ws2811-400k" ? 2.5 : 1.25) + 300;
+        return new OutputProfile(profile, new OutputSpec(interval));
+    }
 }
 
 /// <summary>A patch: the area, its outputs and the figures whose LEDs are wired to them.</summary>

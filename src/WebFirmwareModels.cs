@@ -9,7 +9,12 @@ internal sealed record StoredScene(
     string Id,
     long Bytes,
     bool Complete = true,
-    string? Detail = null);
+    string? Detail = null)
+{
+    /// <summary>When the board stored the scene, and the cue lists it holds.</summary>
+    public DateTime Saved { get; init; }
+    public string[] Cues { get; init; } = [];
+}
 
 internal sealed record SceneCue(string Id, string Name);
 

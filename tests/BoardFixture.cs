@@ -41,6 +41,6 @@ static class Loopback
     }
 }
 
-/// <summary>Tests that use a board, or the fixed live and discovery ports, run one at a time.</summary>
-[CollectionDefinition("board", DisableParallelization = true)]
+/// <summary>Tests that use a board, the fixed live and discovery ports or the app's platform run one at a time.</summary>
+[CollectionDefinition("platform", DisableParallelization = true)]
 public class BoardCollection;

@@ -2,7 +2,7 @@ using System.Net;
 
 namespace parcheo.Tests;
 
-[Collection("board")]
+[Collection("platform")]
 public class DeviceLinkTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using UsbPixel.Nano;
 
 namespace parcheo.Tests;
 
-[Collection("board")]
+[Collection("platform")]
 public class UsbLinkTests
 {
     [Fact]

@@ -1,0 +1,77 @@
+// The stand-in platform as a console program, the app's start here:
+//   dotnet run --project stubs/host [-- [--data FOLDER] [FILE ...]]
+// It prints the page on top as a numbered list of its controls and reads commands; a dialog is answered
+// on the next line. Files given on the command line reach the app as a launch would hand them over.
+using Microsoft.Maui.Graphics;
+using StandIn;
+
+string Option(string name, string fallback) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault() ?? fallback;
+var data = Option("--data", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "parcheo"));
+TaskCompletionSource<string?>? pending = null;
+
+Task<string?> Ask(Dialog dialog)
+{
+    var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+    Console.WriteLine($"\n-- {dialog.Kind}: {dialog.Title} --");
+    if (!string.IsNullOrEmpty(dialog.Message)) Console.WriteLine(dialog.Message);
+    for (int i = 0; i < dialog.Choices.Length; i++) Console.WriteLine($" {i + 1}. {dialog.Choices[i]}");
+    if (dialog.Initial is not null) Console.WriteLine($"(vacío = cancelar; «.» acepta «{dialog.Initial}»)");
+    pending = answer;
+    return answer.Task.ContinueWith(t => t.Result == "." ? dialog.Initial : t.Result);
+}
+
+using var host = Host.Start(data, Ask);
+Console.WriteLine("Órdenes: click N | type N texto | pick N elemento | toggle N | drag N x1 y1 x2 y2 … | back | wait S | show | quit");
+Print();
+while (Console.ReadLine() is { } line)
+{
+    try
+    {
+        if (pending is { } dialog)
+        {
+            pending = null;
+            dialog.SetResult(line.Length == 0 ? null : line);
+            host.WaitIdle();
+        }
+        else if (!Run(line.Trim())) break;
+    }
+    catch (Exception ex) { Console.WriteLine("(!) " + ex.Message); }
+    Print();
+}
+return;
+
+bool Run(string line)
+{
+    var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+    string Rest(int from) => string.Join(' ', line.Split(' ', from + 1, StringSplitOptions.RemoveEmptyEntries).Skip(from));
+    switch (words.FirstOrDefault())
+    {
+        case "click": host.Click(Rest(1)); break;
+        case "type": host.Type(words[1], Rest(2)); break;
+        case "pick": host.Pick(words[1], Rest(2)); break;
+        case "toggle": host.Toggle(Rest(1)); break;
+        case "drag" or "tap":
+            var numbers = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(float.Parse).ToArray();
+            host.Drag(words[1], numbers.Chunk(2).Select(p => new PointF(p[0], p[1])).ToArray());
+            break;
+        case "back": host.Back(); break;
+        case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words.ElementAtOrDefault(1) ?? "1"))); host.WaitIdle(); break;
+        case "show" or null: host.WaitIdle(); break;
+        case "quit": host.Quit(); return false;
+        default: Console.WriteLine("(!) Orden desconocida."); break;
+    }
+    return true;
+}
+
+void Print()
+{
+    lock (host.Errors)
+    {
+        foreach (var error in host.Errors) Console.WriteLine("(error) " + error.Message);
+        host.Errors.Clear();
+    }
+    if (pending is not null) { Console.Write("respuesta> "); return; }
+    Console.WriteLine($"\n== {host.Ui.Invoke(() => host.Top.Title)} ==");
+    foreach (var control in host.Controls()) Console.WriteLine($"{control.Number,3}. {control.Text.Replace("\n", " / ")}");
+    Console.Write("> ");
+}

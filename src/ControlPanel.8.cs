@@ -52,9 +52,13 @@ public sealed partial class ControlPanel
         base.OnDisappearing();
     }
 
-    /// <summary>Puts the panel page into the web view, holding the show that SaveState kept.</summary>
+    /// <summary>
+    /// Puts the panel page into the web view, holding the show that SaveState kept, once the
+    /// translations that the page and the app show are read.
+    /// </summary>
     async Task LoadPanel()
     {
+        await UiPreferences.Load();
         await using var stream = await FileSystem.OpenAppPackageFileAsync("panel.html");
         using var reader = new StreamReader(stream);
         using var state = JsonDocument.Parse(SessionStore.Read(statePath));

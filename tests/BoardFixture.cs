@@ -4,6 +4,9 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using StandIn;
 
+// The app's tests wait for it to settle; unit tests running beside them would only slow that down.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace parcheo.Tests;
 
 static class Loopback

@@ -1,6 +1,7 @@
 // Part of the stand-in platform: the Essentials services that a phone or a desktop gives the app. MAUI
 // keeps their setters internal, so Install sets them by reflection.
 using System.Reflection;
+using HarmonyLib;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 
@@ -19,6 +20,7 @@ static class Essentials
         Set(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         Set(typeof(FilePicker), "SetDefault", new HostFilePicker(ask));
         Set(typeof(Clipboard), "SetDefault", new HostClipboard());
+        DiskFiles.Install();
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [(Func<bool>)(() => ui.IsCurrent), (Action<Action>)(action => ui.Post(_ => action(), null))]);
     }
@@ -125,4 +127,27 @@ sealed class HostClipboard : IClipboard
     }
     public Task<string?> GetTextAsync() => Task.FromResult(text);
     public event EventHandler<EventArgs>? ClipboardContentChanged;
+}
+
+/// <summary>
+/// FileBase's platform part, which MAUI's portable build leaves unimplemented: a file that the app
+/// picks or names opens from the disk. Harmony puts it in place of the portable stub, once.
+/// </summary>
+static class DiskFiles
+{
+    static bool installed;
+
+    public static void Install()
+    {
+        if (installed) return;
+        installed = true;
+        new Harmony("StandIn.Files").Patch(typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic),
+            prefix: new HarmonyMethod(typeof(DiskFiles).GetMethod(nameof(Open), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    static bool Open(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
+    }
 }

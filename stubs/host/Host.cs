@@ -35,11 +35,13 @@ public sealed class Host : IDisposable
 
     Host(Func<Dialog, Task<string?>> ask)
     {
-        this.ask = async dialog =>
+        // The count drops as the answer comes, before the app goes on with it.
+        this.ask = dialog =>
         {
             Interlocked.Increment(ref dialogs);
-            try { return await ask(dialog); }
-            finally { Interlocked.Decrement(ref dialogs); }
+            var answer = ask(dialog);
+            answer.ContinueWith(_ => Interlocked.Decrement(ref dialogs), TaskContinuationOptions.ExecuteSynchronously);
+            return answer;
         };
         Ui.Unhandled += error => { lock (Errors) Errors.Add(error); };
     }

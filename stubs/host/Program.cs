@@ -11,13 +11,13 @@ TaskCompletionSource<string?>? pending = null;
 
 Task<string?> Ask(Dialog dialog)
 {
-    var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+    var answer = new TaskCompletionSource<string?>();
     Console.WriteLine($"\n-- {dialog.Kind}: {dialog.Title} --");
     if (!string.IsNullOrEmpty(dialog.Message)) Console.WriteLine(dialog.Message);
     for (int i = 0; i < dialog.Choices.Length; i++) Console.WriteLine($" {i + 1}. {dialog.Choices[i]}");
     if (dialog.Initial is not null) Console.WriteLine($"(vacío = cancelar; «.» acepta «{dialog.Initial}»)");
     pending = answer;
-    return answer.Task.ContinueWith(t => t.Result == "." ? dialog.Initial : t.Result);
+    return answer.Task.ContinueWith(t => t.Result == "." ? dialog.Initial : t.Result, TaskContinuationOptions.ExecuteSynchronously);
 }
 
 using var host = Host.Start(data, Ask);

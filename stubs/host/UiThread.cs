@@ -10,6 +10,7 @@ public sealed class UiThread : SynchronizationContext
     readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> queue = new();
     readonly Thread thread;
     long lastWork = Environment.TickCount64;
+    bool running;
 
     /// <summary>An exception that escaped the app, such as one thrown in an async void handler.</summary>
     public event Action<Exception>? Unhandled;
@@ -27,9 +28,11 @@ public sealed class UiThread : SynchronizationContext
         SetSynchronizationContext(this);
         foreach (var (callback, state) in queue.GetConsumingEnumerable())
         {
+            Volatile.Write(ref running, true);
             try { callback(state); }
             catch (Exception ex) { Unhandled?.Invoke(ex); }
             Interlocked.Exchange(ref lastWork, Environment.TickCount64);
+            Volatile.Write(ref running, false);
         }
     }
 
@@ -67,8 +70,12 @@ public sealed class UiThread : SynchronizationContext
 
     public void Invoke(Action action) => Invoke(() => { action(); return 0; });
 
-    /// <summary>True once nothing has run on the UI thread for the given time and nothing waits.</summary>
-    public bool QuietFor(TimeSpan time) => queue.Count == 0 && Environment.TickCount64 - Interlocked.Read(ref lastWork) >= time.TotalMilliseconds;
+    /// <summary>
+    /// True once nothing has run on the UI thread for the given time and nothing waits, there or in
+    /// the thread pool, where the app's awaits finish before they come back here.
+    /// </summary>
+    public bool QuietFor(TimeSpan time) => queue.Count == 0 && !Volatile.Read(ref running) && ThreadPool.PendingWorkItemCount == 0
+        && Environment.TickCount64 - Interlocked.Read(ref lastWork) >= time.TotalMilliseconds;
 
     public void Stop() => queue.CompleteAdding();
 }

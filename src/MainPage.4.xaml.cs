@@ -259,6 +259,7 @@ public partial class MainPage : ContentPage
         MoveToolsToToolbar(top, tools);
         BuildProjectRail(tools);
         BuildOutputRail(tools);
+        BuildLibraryPanel(tools);
         var responsiveToolRail = new ScrollView { Content = tools };
         // The tool rail starts hidden on Android.
         responsiveToolRail.IsVisible = DeviceInfo.Platform != DevicePlatform.Android;
@@ -343,7 +344,9 @@ public partial class MainPage : ContentPage
             RemoveKeyboard();
             RemoveMouse();
         };
-        // Runs last, once every tool button exists.
+        // Runs last, once every tool button exists; a recovery failure then stays in the status bar.
+        var recovery = status.Text;
         SetTool(Tool.Select);
+        if (!string.IsNullOrEmpty(recovery)) Refresh(recovery);
     }
 }

@@ -379,6 +379,8 @@ public partial class MainPage
 
     void End()
     {
+        // Once the press ends the pointer is no longer known to be over the canvas.
+        lastCanvasPointer = null;
         FlushDragMove();
         if (touchZoom)
         {
@@ -482,7 +484,7 @@ public partial class MainPage
         // on an early return.
         if (fileBusy) return;
         fileBusy = true;
-        try { await SaveCore(true); }
+        try { await SaveCore(false); }
         finally { fileBusy = false; }
     }
 

@@ -75,7 +75,7 @@ public partial class MainPage : ContentPage
                     // An unparseable count or one below 3 falls back to 25-unit spacing.
                     if ((int.TryParse(pixels.Text, out var requestedCount) ? requestedCount : -1) >= 3) VectorShapes.FitLedCount(figure, requestedCount);
                     else VectorShapes.FitSpacing(figure, 25);
-                    foreach (var point in figure.Leds) point.Output = port.SelectedItem?.ToString() ?? "Salida 1";
+                    foreach (var point in figure.Leds) point.Output = ((char)('A' + Math.Max(0, port.SelectedIndex))).ToString();
                     candidate = figure.Leds;
                     painter!.Points = candidate;
                     painter.X = float.TryParse(width.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var w) ? w : 100;
@@ -119,7 +119,7 @@ public partial class MainPage : ContentPage
                     // LED copies are made so the placed figure does not share LedPoint instances
                     // with the preview list.
                     var figure = new VectorFigure { Name = kind.SelectedItem is not null ? $"{kind.SelectedItem} {document.Figures.Count + 1}" : $"Figura {document.Figures.Count + 1}", Nodes = candidate!.Select(p => Anchor.At(new(p.X, p.Y))).ToList(), Leds = candidate!.Select(p => new LedPoint { X = p.X, Y = p.Y, Output = p.Output }).ToList() };
-                    foreach (var led in figure.Leds) led.Output = SelectedOutput;
+                    if (!PatchPlacement.AllocateWhole(document, figure, out var address, true)) throw new InvalidDataException(address);
                     var mode = PatchPlacement.AutoPlace(document, figure, new(document.Width / 2, document.Height / 2), out var message); if (!mode) throw new InvalidDataException(message); else
                     {
                         // The snapshot is taken before the add. Redo is cleared because a new edit
@@ -233,6 +233,10 @@ public partial class MainPage : ContentPage
                     // LED numbers are 1-based in point order.
                     var figure = new VectorFigure { Name = "Texto: " + value.Text, TextPatch = value, Nodes = value.Points.Select(Anchor.At).ToList(), Leds = value.Points.Select((p, i) => new LedPoint { X = p.X, Y = p.Y, Number = i + 1, BreakAfter = value.Breaks.Contains(i) }).ToList() };
                     figure.Rebuild();
+                    // An edited text goes back to document space, by the bounding-box origin that
+                    // was subtracted when the editor opened, before a block document maps it to
+                    // its cells.
+                    if (editing is not null && document.Figures.Contains(editing)) figure.Transform(p => p + SelectionEditing.Bounds(new[] { editing }).Min);
                     if (document.Blocks)
                     {
                         // In block documents the figure is replaced by its cell-mapped version. If
@@ -245,10 +249,6 @@ public partial class MainPage : ContentPage
                     var snapshot = Snapshot();
                     if (editing is not null && document.Figures.Contains(editing))
                     {
-                        var box = SelectionEditing.Bounds(new[] { editing });
-                        // Moves the editor's local coordinates back to document space by the
-                        // bounding-box origin that was subtracted when the editor opened.
-                        figure.Transform(p => p + box.Min);
                         // The figure being replaced is excluded, so it cannot count as overlapping
                         // itself.
                         if (!document.AllowOverlap && PatchPlacement.Overlaps(document, new[] { figure }, new[] { editing })) throw new InvalidDataException("Las letras se superponen con otros LEDs.");

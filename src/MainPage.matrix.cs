@@ -160,7 +160,7 @@ public partial class MainPage
             "Colocar cada LED como una celda de la matriz",
             () =>
             {
-                blockMode = !blockMode;
+                ToggleBlocks();
                 SyncMatrixBlocksButton();
                 UpdateMatrixFit();
             });
@@ -219,11 +219,11 @@ public partial class MainPage
                 // sets bit 1, giving 3.
                 if ((matrixStartPosition & 1) == capturedCorner % 2)
                 {
-                    matrixStartPosition = (matrixStartPosition & ~1) | ((capturedCorner / 2) << 1);
+                    matrixStartPosition = (matrixStartPosition & ~2) | ((capturedCorner / 2) << 1);
                 }
                 else if ((matrixStartPosition & 2) == (capturedCorner < 2 ? 0 : 2))
                 {
-                    matrixStartPosition = (matrixStartPosition & ~2) | (capturedCorner % 2);
+                    matrixStartPosition = (matrixStartPosition & ~1) | (capturedCorner % 2);
                 }
                 else
                 {
@@ -269,6 +269,7 @@ public partial class MainPage
         matrixPanel.Children.Add(matrixSummary);
         matrixPanel.Children.Add(ActionButton("Colocar matriz", "Añadir módulo completo", () => { PlaceMatrix(); }));
         matrixColumns.TextChanged += delegate { UpdateMatrixFit(); };
+        matrixSnake.Toggled += delegate { UpdateMatrixFit(); };
         matrixRows.TextChanged += delegate { UpdateMatrixFit(); };
         matrixAxis.SelectedIndexChanged += delegate { UpdateMatrixFit(); };
         UpdateMatrixFit();

@@ -315,8 +315,10 @@ sealed class ViewHost() : ViewHandler<IView, object>(ViewMapper)
 {
     protected override object CreatePlatformView() => new();
 
+    /// <summary>A layout measures its children; any other view is as large as its requests, else empty.</summary>
     public override Size GetDesiredSize(double widthConstraint, double heightConstraint) =>
-        VirtualView is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint) : Size.Zero;
+        VirtualView is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint)
+            : new Size(Math.Max(0, VirtualView.Width), Math.Max(0, VirtualView.Height));
 
     public override void PlatformArrange(Rect frame)
     {

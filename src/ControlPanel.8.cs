@@ -187,7 +187,11 @@ public sealed partial class ControlPanel
                     }
                     if (connectedDevice is not null && !autoLiveSuppressed && liveTask is null or { IsCompleted: true }
                         && LivePanelAvailable && !devicePopupOpen && !scenesOpen && transferPage is null)
-                        await StartLive(false);
+                    {
+                        // A board that refuses live output is asked again at the next probe.
+                        try { await StartLive(false); }
+                        catch (Exception ex) when (ex is not OperationCanceledException) { status.Text = "LIVE: " + ex.Message; }
+                    }
                 }
                 await TryUsbLive(token);
                 await Task.Delay(TimeSpan.FromSeconds(2), token);

@@ -44,7 +44,7 @@ public sealed class DevicePopup : ContentPage
         Content = new ScrollView { Content = new VerticalStackLayout { Padding = 22, Spacing = 16, MaximumWidthRequest = 550, HorizontalOptions = LayoutOptions.Fill,
             Children = { new Label { Text = "Dispositivo DRARIZA nano", FontSize = 26, TextColor = Colors.White },
             new Label { Text = "Vincula un dispositivo para controlar las salidas 1 y 2. Su vínculo se conserva aunque esté apagado.", TextColor = Color.FromArgb("#b5c9d9"), FontSize = 14 },
-            results, settingsPanel, busy, status, find,
+            results, settingsPanel, busy, status, find, Action("Enlace USB", ShowUsb),
             new Label { Text = "USB: conexión automática en M3 al conectar la tarjeta.", TextColor = Colors.Silver, FontSize = 13 }, close } } };
         Loaded += (_, _) => { try { UiPreferences.Watch(this); } catch (Exception) { } };
         Appearing += async (_, _) => await Search();

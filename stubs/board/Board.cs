@@ -27,7 +27,7 @@ public sealed class Board : IDisposable
     int mask;
     byte[] pending = [];
 
-    public string Id { get; } = "NANO-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(3));
+    public string Id { get; }
     public string Name { get; private set; } = "DRARIZA nano";
     public string Password { get; private set; } = "drariza-nano";
     public int FirmwareVersion { get; set; } = 43;
@@ -47,8 +47,10 @@ public sealed class Board : IDisposable
 
     long Available => CapacityBytes - Scenes.Values.Sum(s => s.Bytes);
 
-    public Board(string host, int port)
+    /// <summary>A board keeps its id across restarts; without one it makes up its own.</summary>
+    public Board(string host, int port, string? id = null)
     {
+        Id = id ?? "NANO-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(3));
         Port = port;
         var address = IPAddress.Parse(host);
         http.Prefixes.Add($"http://{host}:{port}/");

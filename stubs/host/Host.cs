@@ -117,11 +117,24 @@ public sealed class Host : IDisposable
     static IEnumerable<Element> Descendants(Element root) =>
         ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>().SelectMany(child => Descendants(child).Prepend(child));
 
-    /// <summary>Waits until the UI thread has been quiet for a while, or a dialog waits for its answer.</summary>
+    /// <summary>
+    /// Waits until the app settles: the UI thread has been quiet for a while, or a dialog waits for its
+    /// answer, or, while something keeps running there such as live output, the screen has stayed the
+    /// same for a second and a half.
+    /// </summary>
     public void WaitIdle(int quietMilliseconds = 400, int timeoutSeconds = 60)
     {
-        var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
-        while (DateTime.UtcNow < end && !Asking && !Ui.QuietFor(TimeSpan.FromMilliseconds(quietMilliseconds))) Thread.Sleep(20);
+        var start = DateTime.UtcNow;
+        string? screen = null;
+        var steadySince = start;
+        while (DateTime.UtcNow < start.AddSeconds(timeoutSeconds) && !Asking && !Ui.QuietFor(TimeSpan.FromMilliseconds(quietMilliseconds)))
+        {
+            Thread.Sleep(50);
+            if (DateTime.UtcNow - start < TimeSpan.FromSeconds(1.5)) continue;
+            var now = string.Join("\n", Controls().Select(c => c.Text)) + Ui.Invoke(() => Top.Title);
+            if (now != screen) (screen, steadySince) = (now, DateTime.UtcNow);
+            else if (DateTime.UtcNow - steadySince >= TimeSpan.FromSeconds(1.5)) break;
+        }
         if (!Asking) Ui.Invoke(Show);
     }
 
@@ -143,7 +156,8 @@ public sealed class Host : IDisposable
                 case Picker picker: Add($"Lista {picker.Title}: «{picker.SelectedItem}» de {string.Join(" | ", Items(picker))}", picker); break;
                 case Slider slider: Add($"Deslizador {slider.Value:0.##}", slider); break;
                 case ProgressBar bar: Add($"Progreso {bar.Progress:P0}", bar); break;
-                case GraphicsView canvas: Add($"Lienzo {canvas.Width:0}×{canvas.Height:0}", canvas); break;
+                // A canvas without room on the screen can be neither seen nor touched.
+                case GraphicsView canvas: if (canvas.Width > 0 && canvas.Height > 0) Add($"Lienzo {canvas.Width:0}×{canvas.Height:0}", canvas); break;
                 case WebView { Handler: WebViewHost web }:
                     foreach (var control in web.PlatformView.Controls()) Add("Web " + Describe(control), control);
                     return;

@@ -21,7 +21,7 @@ Task<string?> Ask(Dialog dialog)
 }
 
 using var host = Host.Start(data, Ask);
-Console.WriteLine("Órdenes: click N | type N texto | pick N elemento | toggle N | drag N x1 y1 x2 y2 … | back | wait S | show | quit");
+Console.WriteLine("Órdenes: click N | type N texto | pick N elemento | toggle N | drag N x1 y1 x2 y2 … | back | wait S | show | quit (N: número, palabra o \"texto\")");
 Print();
 while (Console.ReadLine() is { } line)
 {
@@ -42,21 +42,25 @@ return;
 
 bool Run(string line)
 {
-    var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-    string Rest(int from) => string.Join(' ', line.Split(' ', from + 1, StringSplitOptions.RemoveEmptyEntries).Skip(from));
-    switch (words.FirstOrDefault())
+    // A command, the control (its number, a word, or words in quotes) and the rest of the line.
+    var command = line.Split(' ', 2)[0];
+    var rest = line.Length > command.Length ? line[(command.Length + 1)..].Trim() : "";
+    var quoted = rest.StartsWith('"') && rest.IndexOf('"', 1) > 0;
+    var target = quoted ? rest[1..rest.IndexOf('"', 1)] : rest.Split(' ', 2)[0];
+    var argument = (quoted ? rest[(rest.IndexOf('"', 1) + 1)..] : rest.Length > target.Length ? rest[target.Length..] : "").Trim();
+    switch (command)
     {
-        case "click": host.Click(Rest(1)); break;
-        case "type": host.Type(words[1], Rest(2)); break;
-        case "pick": host.Pick(words[1], Rest(2)); break;
-        case "toggle": host.Toggle(Rest(1)); break;
+        case "click": host.Click(rest.Trim('"')); break;
+        case "type": host.Type(target, argument); break;
+        case "pick": host.Pick(target, argument); break;
+        case "toggle": host.Toggle(rest.Trim('"')); break;
         case "drag" or "tap":
-            var numbers = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(float.Parse).ToArray();
-            host.Drag(words[1], numbers.Chunk(2).Select(p => new PointF(p[0], p[1])).ToArray());
+            var numbers = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(float.Parse).ToArray();
+            host.Drag(target, numbers.Chunk(2).Select(p => new PointF(p[0], p[1])).ToArray());
             break;
         case "back": host.Back(); break;
-        case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words.ElementAtOrDefault(1) ?? "1"))); host.WaitIdle(); break;
-        case "show" or null: host.WaitIdle(); break;
+        case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest.Length > 0 ? rest : "1"))); host.WaitIdle(); break;
+        case "show" or "": host.WaitIdle(); break;
         case "quit": host.Quit(); return false;
         default: Console.WriteLine("(!) Orden desconocida."); break;
     }

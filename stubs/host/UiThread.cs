@@ -39,7 +39,9 @@ public sealed class UiThread : SynchronizationContext
     public override void Post(SendOrPostCallback callback, object? state)
     {
         Interlocked.Exchange(ref lastWork, Environment.TickCount64);
-        if (!queue.IsAddingCompleted) queue.Add((callback, state));
+        // Once the platform stops, what the app still posts is dropped.
+        try { queue.Add((callback, state)); }
+        catch (InvalidOperationException) when (queue.IsAddingCompleted) { }
     }
 
     public override void Send(SendOrPostCallback callback, object? state)

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using StandIn;
 
 namespace parcheo.Tests;
@@ -11,14 +10,12 @@ public class DeviceTests
     {
         var board = Loopback.Board();
         board.FirmwareVersion = firmware;
-        var data = Directory.CreateTempSubdirectory("parcheo-").FullName;
         var patch = new PatchDocument
         {
             Width = 100, Height = 100, Outputs = [new() { ChipType = "WS2811", ColorOrder = "GRB" }, new() { ChipType = "WS2811" }],
             Figures = [Shapes.Line(0.5f, 0.5f, 29.5f, 0.5f, 30), Shapes.Line(0.5f, 2.5f, 19.5f, 2.5f, 20, "B")]
         };
-        File.WriteAllText(Path.Combine(data, "parcheo-v2.json"), JsonSerializer.Serialize(patch));
-        return (new TestApp(data), board);
+        return (new TestApp(TestApp.DataWith(patch)), board);
     }
 
     static void Link(TestApp app)
@@ -27,13 +24,6 @@ public class DeviceTests
         app.WaitFor(() => app.Host.Top is DevicePopup && app.Host.Top.GetVisualTreeDescendants().OfType<Button>().Any(b => b.Text == "Enlazar"));
         app.Host.Click("Enlazar");
         app.Host.Click("Cerrar");
-    }
-
-    static void Memory(TestApp app, string colour)
-    {
-        app.Host.Click("Añadir memoria");
-        app.Host.Click("Añadir zona");
-        app.Host.Type("zone0color", colour);
     }
 
     [Fact]
@@ -57,7 +47,7 @@ public class DeviceTests
         using (app)
         {
             Link(app);
-            Memory(app, "#102030");
+            app.AddMemory(("Todas las salidas", "#102030"));
             app.Host.Click("LIVE Wi-Fi");
             app.WaitFor(() => board.FramesReceived > 3);
             // 30 LEDs on A in GRB order, then 20 on B in RGB.
@@ -77,7 +67,7 @@ public class DeviceTests
         using (app)
         {
             Link(app);
-            Memory(app, "#00ff00");
+            app.AddMemory(("Todas las salidas", "#00ff00"));
             app.Host.Click("Nueva Cue List");
             app.Host.Click("Añadir memoria a la Cue List");
             app.Host.Click("Detener LIVE");

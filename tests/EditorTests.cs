@@ -9,9 +9,7 @@ public class EditorTests
     /// <summary>The app with this session patch, its editor open from the panel.</summary>
     static TestApp Editor(PatchDocument? session = null)
     {
-        var data = Directory.CreateTempSubdirectory("parcheo-").FullName;
-        if (session is not null) File.WriteAllText(Path.Combine(data, "parcheo-v2.json"), JsonSerializer.Serialize(session));
-        var app = new TestApp(data);
+        var app = new TestApp(session is null ? null : TestApp.DataWith(session));
         app.Host.Click("Parcheo");
         return app;
     }

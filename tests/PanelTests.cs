@@ -7,31 +7,14 @@ namespace parcheo.Tests;
 [Collection("platform")]
 public class PanelTests
 {
-    /// <summary>A session patch of LEDs A1–A3 and B1–B2, where the panel reads it at start.</summary>
-    static string WithPatch()
-    {
-        var data = Directory.CreateTempSubdirectory("parcheo-").FullName;
-        var document = new PatchDocument { Figures = [Shapes.Line(0, 0, 20, 0, 3), Shapes.Line(0, 5, 10, 5, 2, "B")] };
-        File.WriteAllText(Path.Combine(data, "parcheo-v2.json"), JsonSerializer.Serialize(document));
-        return data;
-    }
-
-    static void Memory(TestApp app, params (string Output, string Colour)[] zones)
-    {
-        app.Host.Click("Añadir memoria");
-        for (int i = 0; i < zones.Length; i++)
-        {
-            app.Host.Click("Añadir zona");
-            app.Host.Pick($"zone{i}output", zones[i].Output);
-            app.Host.Type($"zone{i}color", zones[i].Colour);
-        }
-    }
+    /// <summary>A session patch of LEDs A1–A3 and B1–B2.</summary>
+    static string WithPatch() => TestApp.DataWith(new PatchDocument { Figures = [Shapes.Line(0, 0, 20, 0, 3), Shapes.Line(0, 5, 10, 5, 2, "B")] });
 
     [Fact]
     public void ANewShowIsEmpty()
     {
         using var app = new TestApp(WithPatch());
-        Memory(app, ("Todas las salidas", "#ff0000"));
+        app.AddMemory(("Todas las salidas", "#ff0000"));
         app.Answers.Enqueue("Nuevo");
         app.Host.Click("Nuevo show");
         Assert.Equal("[]", app.Js("JSON.stringify(exportState().memories)"));
@@ -43,7 +26,7 @@ public class PanelTests
     public void ASavedShowReopensWithItsMemoriesCueListsPatchAndMedia()
     {
         using var app = new TestApp(WithPatch());
-        Memory(app, ("Salida 2", "#00ff00"));
+        app.AddMemory(("Salida 2", "#00ff00"));
         var picture = Path.Combine(app.Data, "foto.png");
         File.WriteAllBytes(picture, [137, 80, 78, 71, 1, 2, 3]);
         app.Answers.Enqueue(picture);
@@ -121,8 +104,8 @@ public class PanelTests
     public void ACapturedFrameHoldsThePlayingMemorysColourForEachLed()
     {
         using var app = new TestApp(WithPatch());
-        Memory(app, ("Salida 1", "#ff0000"), ("Salida 2", "#0000ff"));
-        Memory(app, ("Todas las salidas", "#102030"));
+        app.AddMemory(("Salida 1", "#ff0000"), ("Salida 2", "#0000ff"));
+        app.AddMemory(("Todas las salidas", "#102030"));
         static byte[] Frame(TestApp app, string capture)
         {
             app.Js(capture);

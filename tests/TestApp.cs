@@ -1,3 +1,4 @@
+using System.Text.Json;
 using StandIn;
 
 namespace parcheo.Tests;
@@ -19,6 +20,26 @@ sealed class TestApp : IDisposable
             lock (Dialogs) Dialogs.Add(dialog);
             return Task.FromResult(Answers.TryDequeue(out var answer) ? answer : null);
         });
+    }
+
+    /// <summary>A data folder whose editor session holds this patch, where the panel and the editor read it at start.</summary>
+    public static string DataWith(PatchDocument session)
+    {
+        var data = Directory.CreateTempSubdirectory("parcheo-").FullName;
+        File.WriteAllText(Path.Combine(data, "parcheo-v2.json"), JsonSerializer.Serialize(session));
+        return data;
+    }
+
+    /// <summary>Adds a memory in the panel, with a zone of that colour on each output named.</summary>
+    public void AddMemory(params (string Output, string Colour)[] zones)
+    {
+        Host.Click("Añadir memoria");
+        for (int i = 0; i < zones.Length; i++)
+        {
+            Host.Click("Añadir zona");
+            Host.Pick($"zone{i}output", zones[i].Output);
+            Host.Type($"zone{i}color", zones[i].Colour);
+        }
     }
 
     public ControlPanel Panel => Host.Ui.Invoke(() => (ControlPanel)((IShellContentController)Host.Shell.CurrentItem.CurrentItem.CurrentItem).Page);

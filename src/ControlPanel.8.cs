@@ -42,8 +42,12 @@ public sealed partial class ControlPanel
     {
         base.OnAppearing();
         panelVisible = true;
-        // Coming back from the editor gives the web view back to this page.
+        // Coming back from the editor gives the web view back to this page, and the page the patch as it now is.
         ClosePatchLive();
+        if (ready) MainThread.BeginInvokeOnMainThread(async () =>
+        {
+            try { await SetPatch(); } catch (Exception ex) { status.Text = ex.Message; }
+        });
     }
 
     protected override void OnDisappearing()

@@ -46,7 +46,7 @@ public sealed partial class ControlPanel
             StopAutoConnect();
             await StopLive();
             var popup = new DevicePopup(ApplyDeviceLink, connectedDevice, LinkUsbPort);
-            popup.Disappearing += (_, _) => devicePopupOpen = false;
+            popup.Disappearing += (_, _) => { devicePopupOpen = false; StartAutoConnect(); };
             await Navigation.PushModalAsync(popup);
         } catch (Exception ex) {
             devicePopupOpen = false; StartAutoConnect();

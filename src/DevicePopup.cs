@@ -174,9 +174,9 @@ public sealed class DevicePopup : ContentPage
                 }
                 catch (Exception) { }
             }
-            // The fixed address is tried alongside discovery, and it is awaited together with the
+            // The board's access point is tried alongside discovery, and it is awaited together with the
             // discovered ones.
-            Task direct = Connect("192.168.4.1");
+            Task direct = Connect(DeviceLink.AccessPoint);
             // TryAdd makes each address get only one connection attempt, even if discovery reports
             // it again.
             void Discovered(string ip) { if (addresses.TryAdd(ip, 0)) pending.Add(Connect(ip)); }

@@ -40,6 +40,34 @@ public class DeviceTests
     }
 
     [Fact]
+    public void WithDiscoverySilentTheSearchFindsTheBoardAtItsAccessPoint()
+    {
+        var (app, board) = Start();
+        using (board)
+        using (app)
+        {
+            board.Discoverable = false;
+            Link(app);
+            Assert.Equal(board.Id, Assert.Single(app.Host.Ui.Invoke(() => DeviceBinding.All)).Device.Id);
+        }
+    }
+
+    [Fact]
+    public void AfterThePopupClosesTheLinkedBoardReconnectsWhenItComesUp()
+    {
+        var (first, board) = Start();
+        var (id, port) = (board.Id, board.Port);
+        using (board)
+        using (first)
+            Link(first);
+        using var app = new TestApp(first.Data);
+        app.Host.Click("Dispositivo");
+        app.Host.Click("Cerrar");
+        using var again = new Board("127.0.0.1", port, id);
+        app.WaitFor(() => app.Host.Controls().Any(c => c.Text == "Web «Dispositivo: DRARIZA nano · 127.0.0.1»"), 30);
+    }
+
+    [Fact]
     public void LiveFramesReachTheBoard()
     {
         var (app, board) = Start();

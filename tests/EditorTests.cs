@@ -44,6 +44,17 @@ public class EditorTests
     }
 
     [Fact]
+    public void BackOnThePanelThePageHasTheEditedPatch()
+    {
+        using var app = Editor(Strip());
+        app.Host.Click("Línea");
+        Drag(app, new V(20, 30), new V(60, 30));
+        var leds = Document(app).Figures.Sum(f => f.Leds.Count);
+        app.Host.Click("Regresar");
+        Assert.Equal($"{leds}", app.Js("patch.leds.length"));
+    }
+
+    [Fact]
     public void OpenThenSaveWritesTheSameDocument()
     {
         using var app = Editor();

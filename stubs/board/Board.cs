@@ -37,6 +37,8 @@ public sealed class Board : IDisposable
     public long CapacityBytes { get; set; } = 8 * 1024 * 1024;
     /// <summary>Whether live sessions confirm every part of a frame, or only keep the stream alive.</summary>
     public bool Reliable { get; set; } = true;
+    /// <summary>Whether the board answers discovery probes.</summary>
+    public bool Discoverable { get; set; } = true;
     public SortedDictionary<int, Scene> Scenes { get; } = [];
     public int PlayingSlot { get; private set; }
     public bool Held { get; private set; }
@@ -212,7 +214,7 @@ public sealed class Board : IDisposable
 
     IEnumerable<byte[]> Discovered(byte[] probe)
     {
-        if (Encoding.ASCII.GetString(probe) == "DRARIZA_DISCOVER") yield return Encoding.ASCII.GetBytes("DRARIZA_NANO_PIXEL " + Id);
+        if (Discoverable && Encoding.ASCII.GetString(probe) == "DRARIZA_DISCOVER") yield return Encoding.ASCII.GetBytes("DRARIZA_NANO_PIXEL " + Id);
     }
 
     /// <summary>

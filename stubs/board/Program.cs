@@ -1,5 +1,5 @@
 // The stand-in board as a console program: dotnet run --project stubs/board -- [--host 127.0.0.1]
-// [--port 8480] [--id NANO-1] [--firmware 43] [--plain] [--usb]. It prints what it stores and receives until Ctrl+C;
+// [--port 8480] [--id NANO-1] [--firmware 43] [--plain] [--silent] [--usb]. It prints what it stores and receives until Ctrl+C;
 // with --usb it also serves its USB side on a pseudo-terminal and prints the port to give the app.
 using StandIn;
 
@@ -8,7 +8,8 @@ var host = Option("--host", "127.0.0.1");
 using var board = new Board(host, int.Parse(Option("--port", "8480")), args.Contains("--id") ? Option("--id", "") : null)
 {
     FirmwareVersion = int.Parse(Option("--firmware", "43")),
-    Reliable = !args.Contains("--plain")
+    Reliable = !args.Contains("--plain"),
+    Discoverable = !args.Contains("--silent")
 };
 board.Log += line => Console.WriteLine($"[{board.Name}] {line}");
 Console.WriteLine($"Tarjeta de prueba {board.Id} en http://{host}:{board.Port}/ (descubrimiento UDP 4210, LIVE UDP 4211). Ctrl+C termina.");

@@ -53,7 +53,8 @@ public static class FigureFactory
         };
         return new VectorFigure
         {
-            Name = rx == ry ? "Círculo" : "Óvalo", Closed = true,
+            // Radii equal but for float rounding of the coordinates, as a squared drag gives, make a circle.
+            Name = MathF.Abs(rx - ry) <= 1e-5f * (c.Length + MathF.Max(rx, ry)) ? "Círculo" : "Óvalo", Closed = true,
             Nodes = [Node(0, -ry, k * rx, 0), Node(rx, 0, 0, k * ry), Node(0, ry, -k * rx, 0), Node(-rx, 0, 0, -k * ry)]
         };
     }

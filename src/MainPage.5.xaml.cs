@@ -288,7 +288,7 @@ public partial class MainPage
         if (selected == null || Selection.Any(f => f.Locked)) return;
         var delta = position - last;
         if (delta.Length < .001f) return;
-        if (tool == Tool.Image && handle < 3)
+        if (tool == Tool.Select && handle < 3)
         {
             MoveSelectionFast(position);
             return;
@@ -357,7 +357,7 @@ public partial class MainPage
             }
             selected.Rebuild();
         }
-        else if (blockMode && tool == Tool.Image && dragCopies.Count > 0) MoveBlocks(position);
+        else if (blockMode && tool == Tool.Select && dragCopies.Count > 0) MoveBlocks(position);
         else
         {
             foreach (var figure in Selection) figure.Transform(v => v + delta);

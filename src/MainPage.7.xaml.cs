@@ -95,6 +95,7 @@ public partial class MainPage : ContentPage
             preview.Drawable = painter;
 
             kind.SelectedIndexChanged += (_, _) => UpdatePreview();
+            port.SelectedIndexChanged += (_, _) => UpdatePreview();
             foreach (var e in new[] { pixels, width, height }) e.TextChanged += (_, _) => UpdatePreview();
 
             var root = new VerticalStackLayout { Padding = 20, Spacing = 12 };

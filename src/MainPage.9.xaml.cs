@@ -5,7 +5,7 @@ using Windows.Storage.Pickers;
 namespace parcheo;
 public partial class MainPage : ContentPage
 {
-    enum Tool { Select, Node, Cut, Pencil, Circle, Ellipse, Line, StartLed, Image }
+    enum Tool { Select, Node, Cut, Pencil, Circle, Ellipse, Line, StartLed }
 #if WINDOWS
     async Task ExportLibrary()
     {
@@ -35,7 +35,8 @@ public partial class MainPage : ContentPage
         return (await picker.PickSaveFileAsync())?.Path;
     }
 #else
-    // MAUI has no save picker off Windows, so the path is asked, starting in the app's folder.
+    // MAUI has no save picker off Windows, so the path is asked, starting in the app's folder; a rooted
+    // file, such as the design's own, is offered as it is.
     async Task<string?> AskSavePath(string file) => await DisplayPromptAsync("Guardar como", "Ruta del archivo", "Guardar",
         initialValue: Path.Combine(FileSystem.AppDataDirectory, file));
     async Task ExportLibrary()
@@ -51,7 +52,7 @@ public partial class MainPage : ContentPage
         catch(Exception ex){Refresh("No se pudo exportar: "+ex.Message);}
         finally{libraryBusy=false;}
     }
-    Task<string?> PickSavePath() => AskSavePath((document.Name=="Sin título"?"Mi parcheo":document.Name)+".xrcn");
+    Task<string?> PickSavePath() => AskSavePath(currentFile!=""?Path.ChangeExtension(currentFile,".xrcn"):(document.Name=="Sin título"?"Mi parcheo":document.Name)+".xrcn");
 #endif
 }
 public static class BlockEditing

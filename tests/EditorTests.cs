@@ -33,11 +33,12 @@ public class EditorTests
     [Fact]
     public void ACircleIsNumberedFromTheNextFreeAddress()
     {
-        using var app = Editor(Strip());
+        using var app = Editor(Strip(blocks: false));
         app.Host.Click("Círculo");
-        Drag(app, new V(40, 40), new V(50, 50), new V(60, 60));
+        Drag(app, new V(70, 20), new V(75, 25), new V(80.1f, 31.3f));
         var circle = Document(app).Figures[^1];
         Assert.True(circle.Closed);
+        Assert.Equal("Círculo", circle.Name);
         Assert.Equal(6, circle.Leds.Min(p => p.Number));
         Assert.Equal(Enumerable.Range(6, circle.Leds.Count), circle.Leds.Select(p => p.Number).Order());
         Assert.StartsWith("Figura creada: A6 → A", Status(app));
@@ -69,6 +70,7 @@ public class EditorTests
         app.Answers.Enqueue("Guardar");
         app.Answers.Enqueue(copy);
         app.Host.Click("☰");
+        Assert.Equal(original, app.Dialogs[^1].Initial);
         Assert.Equal("Guardado: Escenario.xrcn", Status(app));
         Assert.Equal(JsonSerializer.Serialize(PatchDocument.Read(File.ReadAllText(original))), JsonSerializer.Serialize(PatchDocument.Read(File.ReadAllText(copy))));
     }
@@ -101,6 +103,17 @@ public class EditorTests
         Assert.Equal(2, figures.Count);
         Assert.Equal([6, 7, 8, 9, 10], figures[1].Leds.Select(p => p.Number));
         Assert.Equal((30.5f, 50.5f), (figures[1].Leds[0].X, figures[1].Leds[0].Y));
+    }
+
+    [Fact]
+    public void ABlockDragWithTheSelectToolLandsOnWholeCellsInsideTheArea()
+    {
+        using var app = Editor(Strip());
+        Drag(app, new V(12.5f, 10.5f));
+        Drag(app, new V(12.5f, 10.5f), new V(13.27f, 12.62f), new V(-20, 12.62f));
+        var strip = Document(app).Figures[0];
+        Assert.Equal([0.5f, 1.5f, 2.5f, 3.5f, 4.5f], Shapes.Xs(strip));
+        Assert.All(strip.Leds, p => Assert.Equal(12.5f, MathF.Round(p.Y, 3)));
     }
 
     [Fact]
@@ -140,6 +153,22 @@ public class EditorTests
         Assert.Equal(40, text.Leds.Count);
         Assert.Equal(Enumerable.Range(6, 40), text.Leds.Select(p => p.Number).Order());
         Assert.Equal("Letras colocadas. Puedes editar sus LEDs desde Editar letras / LEDs.", Status(app));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AnUnchangedTextApplyKeepsItsBounds(bool blocks)
+    {
+        using var app = Editor(Strip(blocks));
+        app.Host.Click("Texto");
+        app.Host.Type("text", "HOLA");
+        app.Host.Type("count", "40");
+        app.Host.Click("Aplicar");
+        var before = SelectionEditing.Bounds([Document(app).Figures[^1]]);
+        app.Host.Click("Editar letras / LEDs");
+        app.Host.Click("Aplicar");
+        Assert.Equal(before, SelectionEditing.Bounds([Document(app).Figures[^1]]));
     }
 
     [Fact]

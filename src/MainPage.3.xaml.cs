@@ -76,6 +76,7 @@ public partial class MainPage
    void BuildLibraryPanel( VerticalStackLayout rail )
    {
       rail.Children.Add( Heading( "LIBRERÍAS" ) );
+      string? readFailure = null;
       try
       {
          // If reading fails, the current catalog is kept and the panel is still built, with the
@@ -85,7 +86,7 @@ public partial class MainPage
       }
       catch( Exception e )
       {
-         libraryInfo.Text = "No se pudo leer la librería: " + e.Message;
+         readFailure = "No se pudo leer la librería: " + e.Message;
       }
       defaultLibrary.ItemsSource = builtInLibrary.Select( x => x.Name ).ToList();
       defaultLibrary.SelectedIndex = 0;
@@ -110,11 +111,12 @@ public partial class MainPage
       libraryPreview.Drawable = new LibraryPreview( this );
       // Handlers are attached after the built-in index is set, so that assignment raises no event.
       // RefreshLibraryList below does trigger the user handler, and the final call restores the
-      // built-in view.
+      // built-in view, over which a read error is shown.
       defaultLibrary.SelectedIndexChanged += ( _, _ ) => ShowLibraryInfo( true );
       userLibrary.SelectedIndexChanged += ( _, _ ) => ShowLibraryInfo( false );
       RefreshLibraryList();
       ShowLibraryInfo( true );
+      if( readFailure != null ) libraryInfo.Text = readFailure;
    }
 
    void ShowLibraryInfo( bool builtIn )

@@ -13,10 +13,11 @@ public partial class MainPage
         if (matrixPopup != null) return;
         try
         {
-            // matrixPanel and matrixPreview are reused on every opening, and a view can have only
-            // one parent. Detach them from the previous popup before adding them again.
+            // matrixPanel, matrixPreview and matrixPopupStatus are reused on every opening, and a view
+            // can have only one parent. Detach them from the previous popup before adding them again.
             if (matrixPanel.Parent is ScrollView previous) previous.Content = null;
             if (matrixPreview.Parent is Layout oldParent) oldParent.Children.Remove(matrixPreview);
+            if (matrixPopupStatus.Parent is Layout oldRoot) oldRoot.Children.Remove(matrixPopupStatus);
             ResetMatrixTarget();
             matrixPanel.IsVisible = true;
             matrixPopupStatus.Text = "";

@@ -110,10 +110,10 @@ public partial class MainPage : ContentPage
         // The revision counts every persist attempt, including ones whose write fails.
         LiveRevision++;
         UpdateNextAddress();
-        // A failed autosave is only reported in the status line. The edit already made to the
-        // document stays in effect.
-        try { SessionStore.Write(localPath, Snapshot()); }
-        catch (Exception ex) { status.Text = "No se pudo guardar automáticamente: " + ex.Message; }
+        // A failed autosave is only reported in the status line, in place of the caller's next
+        // message. The edit already made to the document stays in effect.
+        try { SessionStore.Write(localPath, Snapshot()); autosaveFailure = null; }
+        catch (Exception ex) { status.Text = autosaveFailure = "No se pudo guardar automáticamente: " + ex.Message; }
     }
 
     private void Undo()
@@ -160,7 +160,7 @@ public partial class MainPage : ContentPage
         }
         // Multi-selection summaries and blank messages are kept out of the status bar. The matrix
         // popup still receives every message.
-        if (message is not null) { status.Text = message; status.IsVisible = !message.Contains("figuras seleccionadas") && !string.IsNullOrWhiteSpace(message); if (matrixPopup is not null) matrixPopupStatus.Text = message; }
+        if (message is not null) { message = autosaveFailure ?? message; autosaveFailure = null; status.Text = message; status.IsVisible = !message.Contains("figuras seleccionadas") && !string.IsNullOrWhiteSpace(message); if (matrixPopup is not null) matrixPopupStatus.Text = message; }
         RefreshOutputs(); SyncChipSelector(); SyncTextProperties(); UpdateSelectionUi(); SyncProtection();
         SyncMatrixEditor(); SyncObjectProperties(); UpdateResponsiveLayout();
         UpdateGridHint(); canvas.Invalidate();
@@ -210,8 +210,8 @@ public partial class MainPage : ContentPage
             f = ContourEditing.SampleCells(f);
         if (!Address(f, out var start, out var n)) return;
         // The snapshot is pushed before the figure is checked. Each rejection below pops it again,
-        // so a refused figure leaves no undo step.
-        Remember();
+        // so a refused figure leaves no undo step and keeps the redo steps.
+        undo.Push(Snapshot());
         var output = SelectedOutput;
         // Block cells sampled above already sit in place, so they are only renumbered. Otherwise
         // the LEDs are rebuilt from scratch with only output and number set here.
@@ -228,7 +228,7 @@ public partial class MainPage : ContentPage
         { undo.Pop(); Refresh("No se puede colocar un LED por celda con esta figura. Reduce la cantidad de LEDs o aumenta el tamaño."); return; }
         if (PatchPlacement.BlockedOverlap(document, new[] { f }))
         { undo.Pop(); Refresh("Los píxeles se superponen con otra figura."); return; }
-        document.Figures.Add(f); selected = f;
+        document.Figures.Add(f); selected = f; redo.Clear();
         selectedLed = node = -1; count.Text = n.ToString(); dragging = false; SetTool(Tool.Select); UpdateNextAddress();
         Persist();
         Refresh($"Figura creada: {output}{start} → {output}{start + n - 1}. Usa ① para elegir su inicio.");

@@ -101,6 +101,7 @@ public partial class MainPage : ContentPage
     bool syncingProtection;
     bool desktopFilesReady;
     bool shapePopupOpen;
+    string? autosaveFailure;
     bool textPopupOpen;
     /// <summary>
     /// Win32 shell notification, used to tell the shell that file associations changed.

@@ -86,6 +86,17 @@ public class DeviceLinkTests
     }
 
     [Fact]
+    public async Task AStreamPicksUpAgainWhenTheControllerComesBack()
+    {
+        using var stream = new NanoLiveStream(IPAddress.Loopback, new byte[16], 30, 33, reliable: true);
+        // Nothing listens on 4211 yet: the frame's parts are refused, and it fails.
+        await Assert.ThrowsAnyAsync<Exception>(() => stream.Frame(new byte[30], default));
+        using var controller = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 4211));
+        _ = Task.Run(async () => { var part = await controller.ReceiveAsync(); await controller.SendAsync(part.Buffer[..20], part.RemoteEndPoint); });
+        await stream.Frame(new byte[30], default);
+    }
+
+    [Fact]
     public async Task ConfigureIdentityRenamesTheBoard()
     {
         using var board = Loopback.Board();

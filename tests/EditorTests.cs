@@ -127,17 +127,36 @@ public class EditorTests
         Assert.False(Document(app).Blocks);
     }
 
-    [Fact]
-    public void AGeneratedMatrixLandsOnTheChosenOutput()
+    /// <summary>From the corner given, "↘" starts the matrix at the bottom right.</summary>
+    [Theory]
+    [InlineData("↗")]
+    [InlineData("↙")]
+    public void AGeneratedMatrixLandsOnTheChosenOutput(string corner)
     {
         using var app = Editor(Strip());
         app.Host.Click("Matriz");
         app.Host.Pick("Lista : «Salida 1»", "Salida 2");
+        app.Host.Click(corner);
+        app.Host.Click("↘");
         app.Host.Click("Colocar matriz");
         var matrix = Document(app).Figures[^1];
         Assert.Equal(64, matrix.Leds.Count);
         Assert.All(matrix.Leds, p => Assert.Equal("B", p.Output));
         Assert.Equal(Enumerable.Range(1, 64), matrix.Leds.Select(p => p.Number).Order());
+        var first = matrix.Leds.MinBy(p => p.Number)!;
+        Assert.Equal((matrix.Leds.Max(p => p.X), matrix.Leds.Max(p => p.Y)), (first.X, first.Y));
+    }
+
+    [Fact]
+    public void TheShapeDialogPlacesItsFigureOnTheChosenOutput()
+    {
+        using var app = Editor(Strip());
+        app.Host.Click("Figuras");
+        app.Host.Pick("Lista : «Salida 1»", "Salida 2");
+        app.Host.Click("Colocar figura");
+        var shape = Document(app).Figures[^1];
+        Assert.Equal(50, shape.Leds.Count);
+        Assert.All(shape.Leds, p => Assert.Equal("B", p.Output));
     }
 
     [Fact]
@@ -196,5 +215,18 @@ public class EditorTests
         app.Host.Click("Parcheo");
         Assert.Equal("No se pudo recuperar el último diseño. Puedes abrir otra copia.", Status(app));
         Assert.Equal((1000f, true), (Document(app).Width, Document(app).Blocks));
+    }
+
+    [Fact]
+    public void AFailedAutosaveIsShown()
+    {
+        var data = TestApp.DataWith(Strip());
+        Directory.CreateDirectory(Path.Combine(data, "parcheo-v2.json.tmp"));
+        using var app = new TestApp(data);
+        app.Host.Click("Parcheo");
+        app.Host.Click("Línea");
+        Drag(app, new V(20, 30), new V(60, 30));
+        Assert.Equal(2, Document(app).Figures.Count);
+        Assert.StartsWith("No se pudo guardar automáticamente", Status(app));
     }
 }

@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using DeviceBinding = parcheo.DeviceBinding;
-using PixelOutputSettings = parcheo.PixelOutputSettings;
-using VectorFigure = parcheo.VectorFigure;
 
 namespace parcheo;
 
@@ -239,7 +236,7 @@ public sealed partial class ControlPanel
         var counts = new int[4];
         foreach (var led in document.Figures.SelectMany((VectorFigure f) => f.Leds)) {
             var output = led.Output[0] - 'A';
-            if (output < 0 || output >= 4 || led.Number < 1 || led.Number > 1024)
+            if (output < 0 || output >= 4 || led.Number < 1 || led.Number > OutputCapacity.PixelsPerOutput)
                 throw new InvalidOperationException("Máximo dos interfaces y cuatro salidas de 1024 píxeles.");
             counts[output] = Math.Max(counts[output], led.Number);
         }

@@ -1,11 +1,10 @@
 using System.Globalization;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using MauiControlPanel = Microsoft.Maui.Controls.ContentPage;
 
 namespace parcheo;
 
-public sealed partial class ControlPanel : MauiControlPanel
+public sealed partial class ControlPanel : ContentPage
 {
 #if WINDOWS
     void WatchWebViewProcess(Microsoft.UI.Xaml.Controls.WebView2 view)

@@ -300,16 +300,16 @@ public partial class MainPage
 #endif
     void BuildProjectRail(VerticalStackLayout rail)
     {
-        ((Layout)rail).Children.Add(Heading("MATRIZ PRINCIPAL"));
+        rail.Children.Add(Heading("MATRIZ PRINCIPAL"));
         var dims = new Grid { ColumnDefinitions = { new(GridLength.Star), new(GridLength.Star) }, ColumnSpacing = 6 };
-        dims.Add(Field("Ancho", areaWidth), 0,0); dims.Add(Field("Alto", areaHeight), 1,0); ((Layout)rail).Children.Add(dims);
+        dims.Add(Field("Ancho", areaWidth), 0,0); dims.Add(Field("Alto", areaHeight), 1,0); rail.Children.Add(dims);
         areaWidth.TextChanged += AreaChanged; areaHeight.TextChanged += AreaChanged;
     }
     void MoveToolsToToolbar(HorizontalStackLayout top, VerticalStackLayout rail)
     {
-        ((Layout)rail).Children.Remove(toolGrid); ((Layout)bottomTools).Children.Add(toolGrid);
+        rail.Children.Remove(toolGrid); bottomTools.Children.Add(toolGrid);
         // The snapshot from ToList lets children be moved while the loop runs.
-        foreach (var child in ((Layout)rail).Children.ToList()) { ((Layout)rail).Children.Remove(child); ((Layout)bottomTools).Children.Add(child); }
+        foreach (var child in rail.Children.ToList()) { rail.Children.Remove(child); bottomTools.Children.Add(child); }
     }
     void CompactToolbar(HorizontalStackLayout top)
     {

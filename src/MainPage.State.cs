@@ -132,7 +132,7 @@ void BuildMatrixEditor(VerticalStackLayout inspector){inspector.Children.Add(mat
 /// so text being typed is not overwritten. Raising the revision discards any queued edit. The key
 /// is cleared when hidden so the next show always rewrites.
 /// </summary>
-void SyncMatrixEditor(){if(selected!=null&&selected.Matrix==null)MatrixEditing.Infer(selected);var figure=Selection.Count==1?selected:null;matrixEditor.IsVisible=figure?.Matrix!=null;if(figure?.Matrix==null){matrixEditorKey="";return;}var s=figure.Matrix.Settings;var key=$"{document.Figures.IndexOf(figure)}:{s.Columns}:{s.Rows}:{s.Snake}:{s.ByColumns}";if(key==matrixEditorKey)return;matrixEditorKey=key;matrixEditRevision++;syncMatrixEditor=true;editMatrixColumns.Text=s.Columns.ToString();editMatrixRows.Text=s.Rows.ToString();editMatrixRoute.SelectedIndex=s.Snake?0:1;editMatrixAxis.SelectedIndex=s.ByColumns!=false?1:0;syncMatrixEditor=false;}
+void SyncMatrixEditor(){if(selected!=null&&selected.Matrix==null)MatrixEditing.Infer(selected);var figure=Selection.Count==1?selected:null;matrixEditor.IsVisible=figure?.Matrix!=null;if(figure?.Matrix==null){matrixEditorKey="";return;}var s=figure.Matrix.Settings;var key=$"{document.Figures.IndexOf(figure)}:{s.Columns}:{s.Rows}:{s.Snake}:{s.ByColumns}";if(key==matrixEditorKey)return;matrixEditorKey=key;matrixEditRevision++;syncMatrixEditor=true;editMatrixColumns.Text=s.Columns.ToString();editMatrixRows.Text=s.Rows.ToString();editMatrixRoute.SelectedIndex=s.Snake?0:1;editMatrixAxis.SelectedIndex=s.ByColumns?1:0;syncMatrixEditor=false;}
 /// <summary>
 /// Debounces typing by 250 ms. The edit applies only if no newer keystroke or sync came in and the
 /// selection is still the same figure.

@@ -318,10 +318,6 @@ public partial class MainPage : ContentPage
             }
         }
     }
-    sealed partial class Renderer(MainPage xn) : IDrawable
-    {
-
-    }
 
 #if WINDOWS
     void Add(VirtualKey key, VirtualKeyModifiers mods, Action action, bool protectText = true)

@@ -7,7 +7,7 @@ namespace parcheo;
 
 public partial class MainPage
 {
-    sealed partial class Renderer : IDrawable
+    sealed class Renderer(MainPage owner) : IDrawable
     {
         static readonly Color PortA = Color.FromArgb("#32DDD0"), PortB = Color.FromArgb("#FFB658"), PortC = Color.FromArgb("#AC87FF"), PortD = Color.FromArgb("#FF70AF"), PortOther = Color.FromArgb("#A0BCCB");
         static readonly Color WireColor = Color.FromArgb("#30504E"), LinkColor = Color.FromArgb("#8099A5");
@@ -15,7 +15,7 @@ public partial class MainPage
         {
             // Document point to screen: origin + p × unit. With unit 10 and origin (100,50), (2,3)
             // maps to (120,80).
-            var unit = xn.Unit; var screenOrigin = xn.Origin;
+            var unit = owner.Unit; var screenOrigin = owner.Origin;
             V Screen(V p) => screenOrigin + p * unit;
             void Line(V a, V b) { a = Screen(a); b = Screen(b); c.DrawLine(a.X, a.Y, b.X, b.Y); }
             void Dot(V p, float radius) { p = Screen(p); c.FillCircle(p.X, p.Y, radius); }
@@ -24,15 +24,15 @@ public partial class MainPage
             // This SaveState pairs with the RestoreState at the end, so the clip does not leak to
             // later drawing.
             c.FillColor = Color.FromArgb("#090F19"); c.FillRectangle(area); c.SaveState(); c.ClipRectangle(area);
-            c.StrokeColor = Color.FromArgb("#223044"); c.StrokeSize = 1; xn.DrawGrid(c, area);
-            var origin = Screen(new(0, 0)); c.StrokeColor = Color.FromArgb("#647B96"); c.DrawRectangle(origin.X, origin.Y, xn.document.Width * unit, xn.document.Height * unit);
-            c.FontColor = Color.FromArgb("#8DA2BA"); c.FontSize = 11; c.DrawString($"{xn.document.Width:0.##} × {xn.document.Height:0.##}", origin.X, origin.Y - 22, 200, 20, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0);
-            if (xn.showWires.IsToggled)
+            c.StrokeColor = Color.FromArgb("#223044"); c.StrokeSize = 1; owner.DrawGrid(c, area);
+            var origin = Screen(new(0, 0)); c.StrokeColor = Color.FromArgb("#647B96"); c.DrawRectangle(origin.X, origin.Y, owner.document.Width * unit, owner.document.Height * unit);
+            c.FontColor = Color.FromArgb("#8DA2BA"); c.FontSize = 11; c.DrawString($"{owner.document.Width:0.##} × {owner.document.Height:0.##}", origin.X, origin.Y - 22, 200, 20, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0);
+            if (owner.showWires.IsToggled)
             {
                 // While a select-drag is moving copies, the drag's precomputed order is used so
                 // the wires follow the copies. Otherwise every LED is sorted by Output and then by
                 // Number, whatever its figure or list position.
-                List<(VectorFigure f, LedPoint p)> wires = xn.dragging && xn.tool == Tool.Select && xn.dragCopies.Count > 0 && xn.dragWireOrder != null ? xn.dragWireOrder : xn.document.Figures.SelectMany(f => f.Leds.Select(p => (f, p))).OrderBy(p => p.p.Output).ThenBy(p => p.p.Number).ToList();
+                List<(VectorFigure f, LedPoint p)> wires = owner.dragging && owner.tool == Tool.Select && owner.dragCopies.Count > 0 && owner.dragWireOrder != null ? owner.dragWireOrder : owner.document.Figures.SelectMany(f => f.Leds.Select(p => (f, p))).OrderBy(p => p.p.Output).ThenBy(p => p.p.Number).ToList();
                 for (var i = 1; i < wires.Count; i++)
                 {
                     var a = wires[i - 1]; var b = wires[i];
@@ -45,16 +45,16 @@ public partial class MainPage
                     Line(new(a.p.X, a.p.Y), new(b.p.X, b.p.Y));
                 }
             }
-            foreach (var f in xn.document.Figures)
+            foreach (var f in owner.document.Figures)
             {
-                var selected = xn.selectedFigures.Contains(f);
+                var selected = owner.selectedFigures.Contains(f);
                 // The box is padded by half a unit on each side and is at least one unit wide. A
                 // single-LED figure at unit 10 still gets a 10×10 cell.
-                if (xn.blockMode) { var bounds = SelectionEditing.Bounds([f]); var a = Screen(bounds.Min); var b = Screen(bounds.Max); c.StrokeColor = Color.FromArgb(selected ? "#64ACFF" : "#456077"); c.StrokeSize = 1; var half = unit * .5f; c.DrawRectangle(a.X - half, a.Y - half, Math.Max(unit, b.X - a.X + half * 2), Math.Max(unit, b.Y - a.Y + half * 2)); }
+                if (owner.blockMode) { var bounds = SelectionEditing.Bounds([f]); var a = Screen(bounds.Min); var b = Screen(bounds.Max); c.StrokeColor = Color.FromArgb(selected ? "#64ACFF" : "#456077"); c.StrokeSize = 1; var half = unit * .5f; c.DrawRectangle(a.X - half, a.Y - half, Math.Max(unit, b.X - a.X + half * 2), Math.Max(unit, b.Y - a.Y + half * 2)); }
                 // && binds tighter than ||. The outline shows for a selected figure unless it is
                 // being select-dragged, and for every figure whenever the Node or Cut tool is
                 // active.
-                if (selected && (!xn.dragging || xn.tool != Tool.Select) || xn.tool is Tool.Node or Tool.Cut)
+                if (selected && (!owner.dragging || owner.tool != Tool.Select) || owner.tool is Tool.Node or Tool.Cut)
                 {
                     var lines = f.Flatten(true); c.StrokeColor = Color.FromArgb("#587995"); c.StrokeSize = 1; for (var i = 1; i < lines.Count; i++) Line(lines[i - 1], lines[i]);
                 }
@@ -65,10 +65,10 @@ public partial class MainPage
                     // off the edge drawn when part of their dot, ring or label still shows.
                     if (s.X < area.Left - 20 || s.X > area.Right + 20 || s.Y < area.Top - 20 || s.Y > area.Bottom + 20) continue;
                     c.FillColor = p.Output switch { "A" => PortA, "B" => PortB, "C" => PortC, "D" => PortD, _ => PortOther };
-                    if (xn.blockMode) { var q = Screen(p0); var side = Math.Max(1f, unit * .76f); c.FillRectangle(q.X - side / 2, q.Y - side / 2, side, side); }
+                    if (owner.blockMode) { var q = Screen(p0); var side = Math.Max(1f, unit * .76f); c.FillRectangle(q.X - side / 2, q.Y - side / 2, side, side); }
                     else Dot(p0, 3.6f);
-                    if (ReferenceEquals(f, xn.selected) && xn.selectedFigures.Count == 1 && i == xn.selectedLed) { var current = Screen(p0); c.StrokeColor = Colors.White; c.StrokeSize = 1.5f; c.DrawCircle(current.X, current.Y, 7); }
-                    if (xn.numbers.IsToggled && ReferenceEquals(f, xn.selected))
+                    if (ReferenceEquals(f, owner.selected) && owner.selectedFigures.Count == 1 && i == owner.selectedLed) { var current = Screen(p0); c.StrokeColor = Colors.White; c.StrokeSize = 1.5f; c.DrawCircle(current.X, current.Y, 7); }
+                    if (owner.numbers.IsToggled && ReferenceEquals(f, owner.selected))
                     { var q = Screen(p0); c.FontColor = Colors.White; c.FontSize = 10; c.DrawString($"{p.Output}{p.Number}", q.X + 6, q.Y - 15, 65, 15, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0); }
                 }
                 if (selected && f.Leds.Count > 0)
@@ -81,44 +81,44 @@ public partial class MainPage
                     c.FontColor = Color.FromArgb("#A5FFE1"); c.FontSize = 10; c.DrawString($"INICIO {first.Output}{first.Number}", start.X + 9, start.Y + 5, 110, 18, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0);
                     if (selected) { c.FontColor = Color.FromArgb("#FFCB8C"); c.DrawString($"FIN {last.Output}{last.Number}", end.X + 9, end.Y - 22, 100, 18, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0); }
                 }
-                if (xn.tool == Tool.Node || (selected && xn.tool == Tool.Cut))
+                if (owner.tool == Tool.Node || (selected && owner.tool == Tool.Cut))
                     for (var i = 0; i < f.Nodes.Count; i++)
-                    { var n = f.Nodes[i]; c.FillColor = selected ? i == xn.node ? Color.FromArgb("#FFD080") : Colors.White : Color.FromArgb("#7694AA"); c.StrokeColor = Color.FromArgb("#147FAD"); c.StrokeSize = 1; Box(n.Position); if (selected && i == xn.node && xn.tool == Tool.Node) { c.StrokeColor = Color.FromArgb("#66BFFF"); Line(n.Position, n.Incoming); Line(n.Position, n.Outgoing); c.FillColor = Color.FromArgb("#66BFFF"); Dot(n.Incoming, 4); Dot(n.Outgoing, 4); } }
+                    { var n = f.Nodes[i]; c.FillColor = selected ? i == owner.node ? Color.FromArgb("#FFD080") : Colors.White : Color.FromArgb("#7694AA"); c.StrokeColor = Color.FromArgb("#147FAD"); c.StrokeSize = 1; Box(n.Position); if (selected && i == owner.node && owner.tool == Tool.Node) { c.StrokeColor = Color.FromArgb("#66BFFF"); Line(n.Position, n.Incoming); Line(n.Position, n.Outgoing); c.FillColor = Color.FromArgb("#66BFFF"); Dot(n.Incoming, 4); Dot(n.Outgoing, 4); } }
             }
-            if (xn.draft != null)
+            if (owner.draft != null)
             {
-                var lines = xn.draft.Flatten(true); c.StrokeColor = Color.FromArgb("#7DA2CB"); c.StrokeSize = 1; for (var i = 1; i < lines.Count; i++) Line(lines[i - 1], lines[i]); c.FillColor = Color.FromArgb("#B6FFF0"); foreach (var p in xn.draft.Leds) Dot(new(p.X, p.Y), 3.3f);
+                var lines = owner.draft.Flatten(true); c.StrokeColor = Color.FromArgb("#7DA2CB"); c.StrokeSize = 1; for (var i = 1; i < lines.Count; i++) Line(lines[i - 1], lines[i]); c.FillColor = Color.FromArgb("#B6FFF0"); foreach (var p in owner.draft.Leds) Dot(new(p.X, p.Y), 3.3f);
             }
-            if (xn.selected != null && xn.tool == Tool.Select)
+            if (owner.selected != null && owner.tool == Tool.Select)
             {
-                var (corners, handle) = xn.Handles(); c.StrokeColor = Color.FromArgb("#64ACFF"); c.StrokeSize = 1; c.FillColor = Colors.White;
+                var (corners, handle) = owner.Handles(); c.StrokeColor = Color.FromArgb("#64ACFF"); c.StrokeSize = 1; c.FillColor = Colors.White;
                 // In block mode the corner boxes appear only when exactly one figure is selected.
-                for (var i = 0; i < 4; i++) { Line(corners[i], corners[(i + 1) % 4]); if (!xn.blockMode || xn.Selection.Count == 1) Box(corners[i]); }
-                if (!xn.blockMode)
+                for (var i = 0; i < 4; i++) { Line(corners[i], corners[(i + 1) % 4]); if (!owner.blockMode || owner.Selection.Count == 1) Box(corners[i]); }
+                if (!owner.blockMode)
                 {
                     Line((corners[0] + corners[1]) * .5f, handle); var h = Screen(handle); c.StrokeSize = 2; c.DrawCircle(h.X, h.Y, 10); for (var i = 0; i < 8; i++) { var a = i * MathF.PI / 4; c.DrawLine(h.X + 5 * MathF.Cos(a), h.Y + 5 * MathF.Sin(a), h.X + 10 * MathF.Cos(a), h.Y + 10 * MathF.Sin(a)); } Dot(handle, 2);
                 }
-                var pivot = xn.RotationPivot; var hp = Screen(pivot); c.StrokeColor = Color.FromArgb("#FFD080"); c.StrokeSize = 1.5f; c.DrawCircle(hp.X, hp.Y, 6); c.DrawLine(hp.X - 11, hp.Y, hp.X + 11, hp.Y); c.DrawLine(hp.X, hp.Y - 11, hp.X, hp.Y + 11);
-                if (xn.rotationReadout is { } degrees) { Line(pivot, xn.last); c.FontColor = Color.FromArgb("#FFD080"); c.FontSize = 13; var current = Screen(xn.last); c.DrawString($"{degrees:0.0}°", current.X + 12, current.Y - 24, 100, 24, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0); }
+                var pivot = owner.RotationPivot; var hp = Screen(pivot); c.StrokeColor = Color.FromArgb("#FFD080"); c.StrokeSize = 1.5f; c.DrawCircle(hp.X, hp.Y, 6); c.DrawLine(hp.X - 11, hp.Y, hp.X + 11, hp.Y); c.DrawLine(hp.X, hp.Y - 11, hp.X, hp.Y + 11);
+                if (owner.rotationReadout is { } degrees) { Line(pivot, owner.last); c.FontColor = Color.FromArgb("#FFD080"); c.FontSize = 13; var current = Screen(owner.last); c.DrawString($"{degrees:0.0}°", current.X + 12, current.Y - 24, 100, 24, HorizontalAlignment.Left, VerticalAlignment.Center, TextFlow.ClipBounds, 0); }
             }
-            if (xn.marquee)
+            if (owner.marquee)
             {
-                var a = Screen(xn.marqueeStart); var b = Screen(xn.marqueeEnd);
+                var a = Screen(owner.marqueeStart); var b = Screen(owner.marqueeEnd);
                 // Min/Abs normalise the rectangle, so dragging up or left still gives a positive
                 // width and height.
                 var left = Math.Min(a.X, b.X); var top = Math.Min(a.Y, b.Y); var width = Math.Abs(a.X - b.X); var height = Math.Abs(a.Y - b.Y);
                 c.FillColor = Color.FromRgba(80, 170, 255, 35); c.FillRectangle(left, top, width, height);
                 c.StrokeColor = Color.FromArgb("#77C7FF"); c.StrokeSize = 1; c.DrawRectangle(left, top, width, height);
             }
-            if (xn.stroke.Count > 1)
+            if (owner.stroke.Count > 1)
             {
                 c.StrokeColor = Colors.White; c.StrokeSize = 2;
-                for (var i = 1; i < xn.stroke.Count; i++) Line(xn.stroke[i - 1], xn.stroke[i]);
+                for (var i = 1; i < owner.stroke.Count; i++) Line(owner.stroke[i - 1], owner.stroke[i]);
             }
             // Rulers and the pixel card are drawn last so they sit above everything, still inside
             // the clip.
-            xn.DrawRulers(c, area);
-            xn.DrawPixelCard(c, area);
+            owner.DrawRulers(c, area);
+            owner.DrawPixelCard(c, area);
             c.RestoreState();
         }
     }

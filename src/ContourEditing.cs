@@ -5,7 +5,7 @@ public static class BlockEditing
     public static bool ChangeCount(PatchDocument doc,VectorFigure figure,int count,out string error)
     {
         error="";
-        if(count<1||count>1024){error="La cantidad debe estar entre 1 y 1024.";return false;}
+        if(count<1||count>OutputCapacity.PixelsPerOutput){error="La cantidad debe estar entre 1 y 1024.";return false;}
         var contour=ContourEditing.Restore(figure); var sampled=ContourEditing.SampleCells(contour);
         if(count>sampled.Leds.Count){error=$"En este tamaño caben {sampled.Leds.Count} LEDs sin repetir celdas. Amplía la figura para añadir más.";return false;}
         // Picks evenly spaced samples. Open paths hit both ends: 10 points, count 4 gives 0,3,6,9.
@@ -60,7 +60,7 @@ public static class ContourEditing
                     // PathPosition is a 0..1 fraction of path length; a zero-length path gives 0.
                     sampled.Leds.Add(new() { Number=sampled.Leds.Count+1, PathPosition=total>0?(traveled+distance*step/steps)/total:0 });
                     // Stops one past the 1024 LED limit.
-                    if(sampled.Leds.Count>1024) return sampled;
+                    if(sampled.Leds.Count>OutputCapacity.PixelsPerOutput) return sampled;
                 }
             }
             traveled+=distance;

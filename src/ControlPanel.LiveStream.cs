@@ -31,7 +31,7 @@ public sealed partial class ControlPanel : ContentPage
                     throw new InvalidOperationException("Esta tarjeta admite dos salidas LED.");
                 counts[output] = Math.Max(counts[output], led.GetProperty("number").GetInt32());
             }
-            if (counts.Sum() == 0 || counts.Any(n => n > 1024))
+            if (counts.Sum() == 0 || counts.Any(n => n > OutputCapacity.PixelsPerOutput))
                 throw new InvalidOperationException("Configura entre 1 y 1024 píxeles por salida.");
             var outputs = DeviceOutputs(patch, counts);
             if (port is null) stream = await DeviceLink.OpenLiveStream(device, outputs, counts[0], counts[1], token);

@@ -230,7 +230,7 @@ public partial class MainPage : ContentPage
                     // Rejects the editor result unless the text is 1 to 32 non-blank characters,
                     // there are 1 to 1024 points, the size is finite and positive, and every point
                     // lies inside 0..Width by 0..Height.
-                    if (string.IsNullOrWhiteSpace(value.Text) || value.Text.Length > 32 || value.Points.Count is < 1 or > 1024 || !float.IsFinite(value.Width) || !float.IsFinite(value.Height) || value.Width <= 0 || value.Height <= 0 || value.Points.Any(p => !float.IsFinite(p.X) || !float.IsFinite(p.Y) || p.X < 0 || p.Y < 0 || p.X > value.Width || p.Y > value.Height)) throw new InvalidDataException("Revisa dimensiones y LEDs.");
+                    if (string.IsNullOrWhiteSpace(value.Text) || value.Text.Length > 32 || value.Points.Count is < 1 or > OutputCapacity.PixelsPerOutput || !float.IsFinite(value.Width) || !float.IsFinite(value.Height) || value.Width <= 0 || value.Height <= 0 || value.Points.Any(p => !float.IsFinite(p.X) || !float.IsFinite(p.Y) || p.X < 0 || p.Y < 0 || p.X > value.Width || p.Y > value.Height)) throw new InvalidDataException("Revisa dimensiones y LEDs.");
                     // LED numbers are 1-based in point order.
                     var figure = new VectorFigure { Name = "Texto: " + value.Text, TextPatch = value, Nodes = value.Points.Select(Anchor.At).ToList(), Leds = value.Points.Select((p, i) => new LedPoint { X = p.X, Y = p.Y, Number = i + 1, BreakAfter = value.Breaks.Contains(i) }).ToList() };
                     figure.Rebuild();

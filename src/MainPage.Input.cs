@@ -274,7 +274,7 @@ public partial class MainPage
             if (!blockMode || !automaticCount.IsToggled)
                 for (var i = 0; i < Math.Min(1025, Math.Max(0, desired)); i++) draft.Leds.Add(new LedPoint { Output = SelectedOutput, Number = number + i });
             draft.Rebuild();
-            Refresh($"Vista previa: {desired} LEDs · {(desired > 1024 ? "aumenta la separación o reduce la figura" : "suelta para colocar")}");
+            Refresh($"Vista previa: {desired} LEDs · {(desired > OutputCapacity.PixelsPerOutput ? "aumenta la separación o reduce la figura" : "suelta para colocar")}");
             return;
         }
         if (tool == Tool.Pencil)

@@ -280,7 +280,7 @@ public partial class MainPage : ContentPage
         // held within 1 to 1024.
         var current = int.TryParse(figureCount.Text, out var value) ? value : selected.Leds.Count;
         pixelRevision++; syncPixelCount = true;
-        figureCount.Text = Math.Clamp(current + delta, 1, 1024).ToString(); syncPixelCount = false; ApplyPixelCount();
+        figureCount.Text = Math.Clamp(current + delta, 1, OutputCapacity.PixelsPerOutput).ToString(); syncPixelCount = false; ApplyPixelCount();
     }
 
     private void ApplyPixelCount()

@@ -25,7 +25,7 @@ public class MatrixPlacement
     }
     public VectorFigure Create()
     {
-        var figure=Settings.Create(new V(),1024);
+        var figure=Settings.Create(new V(),OutputCapacity.PixelsPerOutput);
         figure.Transform(p=>Origin+AxisX*p.X+AxisY*p.Y);
         return figure;
     }
@@ -63,8 +63,8 @@ public static class MatrixEditing
                     var preset=new MatrixPreset{Columns=columns.Length,Rows=rows.Length,
                         PitchX=columns[1]-columns[0],PitchY=rows[1]-rows[0],Corner=corner,
                         Snake=snake,ByColumns=bycols};
-                    if(!preset.Valid(1024))continue;
-                    var candidate=preset.Create(new V(pixels[0].X,pixels[0].Y),1024);
+                    if(!preset.Valid(OutputCapacity.PixelsPerOutput))continue;
+                    var candidate=preset.Create(new V(pixels[0].X,pixels[0].Y),OutputCapacity.PixelsPerOutput);
                     if(candidate.Leds.Select((p,i)=>(new V(p.X,p.Y)-new V(pixels[i].X,pixels[i].Y)).Length)
                         .All(d=>d<.15f)){figure.Matrix=candidate.Matrix;return;}
                 }
@@ -122,7 +122,7 @@ public static class MatrixEditing
         var placement=figure.Matrix.Copy();placement.Settings.Columns=columns;
         placement.Settings.Rows=rows;placement.Settings.Snake=snake;
         placement.Settings.ByColumns=byColumns;
-        if(!placement.Settings.Valid(1024)){error="La matriz debe tener entre 1 y 1024 LEDs.";return false;}
+        if(!placement.Settings.Valid(OutputCapacity.PixelsPerOutput)){error="La matriz debe tener entre 1 y 1024 LEDs.";return false;}
         var spaced=placement.Create();
         if(blocks)
         {

@@ -104,7 +104,7 @@ public class LibraryCatalog
             (16,16,true,"Panel 16 × 16 · Snake"),(10,10,true,"Pista 10 × 10 · Snake"),(32,1,false,"Tira de 32 píxeles")};
         foreach(var p in presets)
         {
-            var figure=new MatrixPreset{Columns=p.c,Rows=p.r,Snake=p.snake,PitchX=1,PitchY=1,Name=p.name}.Create(new V(.5f,.5f),1024);
+            var figure=new MatrixPreset{Columns=p.c,Rows=p.r,Snake=p.snake,PitchX=1,PitchY=1,Name=p.name}.Create(new V(.5f,.5f),OutputCapacity.PixelsPerOutput);
             result.Add(new LibraryItem{Name=p.name,Document=new PatchDocument{Width=Math.Max(10,p.c),Height=Math.Max(10,p.r),Blocks=true,Figures=[figure]}});
         }
         return result;

@@ -4,7 +4,7 @@ public static class ShapePatchFactory
 {
     public static VectorFigure Create(string kind, int count, float width, float height)
     {
-        if (count < 3 || count > 1024 || !float.IsFinite(width) || !float.IsFinite(height) || width <= 0 || height <= 0) throw new ArgumentException("Revisa el tamaño y la cantidad de LEDs (3 a 1024).");
+        if (count < 3 || count > OutputCapacity.PixelsPerOutput || !float.IsFinite(width) || !float.IsFinite(height) || width <= 0 || height <= 0) throw new ArgumentException("Revisa el tamaño y la cantidad de LEDs (3 a 1024).");
         int sides= kind switch { "Triángulo"=>3, "Cuadrado"=>4, "Pentágono"=>5, "Hexágono"=>6, "Octágono"=>8, _=>10 };
         bool star=kind=="Estrella";
         var figure=new VectorFigure { Name=kind, Closed=true };

@@ -7,7 +7,7 @@ namespace parcheo;
 
 public sealed partial class ControlPanel : ContentPage
 {
-	// MARK: - Escenas: guarda la Cue List actual en E{ranura}.
+	// Escenas: guarda la Cue List actual en E{ranura}.
 	private async Task SaveDeviceScene(DrarizaDevice device, int slot, string? selectedCueId, int outputOffset, string? exportOrigin)
 	{
 		// A non-null transfer page means another save is still running.
@@ -42,16 +42,13 @@ public sealed partial class ControlPanel : ContentPage
 		{
 			if (cue.GetProperty("id").GetString() != selectedCueId) continue;
 			var prepared = new List<object>();
-			var cueItems = cue.GetProperty("items");
-			var cueEnumerator = cueItems.EnumerateArray();
-			while (cueEnumerator.MoveNext())
+			foreach (var item in cue.GetProperty("items").EnumerateArray())
 			{
-				var item = cueEnumerator.Current;
 				int index = item.GetProperty("memory").GetInt32();
 				if (index < 0 || index >= memories.Length || memories[index].ValueKind != JsonValueKind.Object) continue;
-				var memoryItem = memories[index].GetProperty("zones");
+				var zones = memories[index].GetProperty("zones");
 				// Memories without zones have nothing to render and are skipped.
-				if (memoryItem.GetArrayLength() == 0) continue; // Vacía.
+				if (zones.GetArrayLength() == 0) continue; // Vacía.
 				var duration = item.GetProperty("duration").GetDouble();
 				double repetitions = item.TryGetProperty("repetitions", out var repeats) ? repeats.GetDouble() : 1;
 				double total = SceneCycleTiming.TotalSeconds(duration, repetitions);

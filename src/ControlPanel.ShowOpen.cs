@@ -51,7 +51,7 @@ public sealed partial class ControlPanel : ContentPage
                 throw new InvalidDataException("Memorias no válidas.");
             using (var reader = new StreamReader(patch.Open()))
                 patchJson = await reader.ReadToEndAsync();
-            var document_patch = PatchDocument.Read(patchJson);
+            var patchDocument = PatchDocument.Read(patchJson);
             // Every media reference is checked against the archive before the user is asked, so a
             // missing or unsupported file aborts before anything is copied.
             var references = new HashSet<string>();
@@ -78,12 +78,12 @@ public sealed partial class ControlPanel : ContentPage
             }
             // Rewrites every "media" string in the new show to its copied name; keys absent from
             // the mapping stay as they were.
-            UpdateMedia(replacement, ref mapping);
+            UpdateMedia(replacement, mapping);
             // The current state is saved first so that the ".previous" copy holds the show being
             // replaced.
             await SaveState();
             if (File.Exists(statePath)) File.Copy(statePath, statePath + ".previous", true);
-            await File.WriteAllTextAsync(Path.Combine(FileSystem.AppDataDirectory, "parcheo-v2.json"), JsonSerializer.Serialize(document_patch));
+            await File.WriteAllTextAsync(Path.Combine(FileSystem.AppDataDirectory, "parcheo-v2.json"), JsonSerializer.Serialize(patchDocument));
             editor = null;
             // Cleared so a later save does not write the new show over the file the old one came
             // from.
@@ -220,17 +220,17 @@ public sealed partial class ControlPanel : ContentPage
         return new FileInfo(Path.Combine(mediaRoot, key));
     }
 
-    static void UpdateMedia(JsonNode node, ref Dictionary<string,string> map)
+    static void UpdateMedia(JsonNode node, Dictionary<string,string> map)
     {
         if (node is JsonObject obj)
         {
             if (obj["media"] is JsonValue value && value.TryGetValue<string>(out string? key) && map.TryGetValue(key, out string? replacement))
                 obj["media"] = replacement;
             // Iterates over a snapshot because the object is modified while it is walked.
-            foreach (var item in obj.ToList()) UpdateMedia(item.Value!, ref map);
+            foreach (var item in obj.ToList()) UpdateMedia(item.Value!, map);
         }
         else if (node is JsonArray array)
-            foreach (var child in array) UpdateMedia(child!, ref map);
+            foreach (var child in array) UpdateMedia(child!, map);
     }
 
     sealed class NetworkTarget : IDisposable

@@ -42,8 +42,7 @@ public sealed partial class ControlPanel : ContentPage {
                 while (true) {
                     var online = OnlineInterfaces().Where(a => selectedInterface == 0 || a.Number == selectedInterface).ToArray();
                     if (online.Length == 0) throw new InvalidOperationException("La interfaz seleccionada está desconectada.");
-                    var catalogs = await Task.WhenAll(online.Select(ReadInterfaceScenes));
-                    all = catalogs;
+                    all = await Task.WhenAll(online.Select(ReadInterfaceScenes));
                     playback = all.Any(c => c.Playing > 0);
                     // Slots present on several interfaces merge to one entry: the newest Saved
                     // wins, and a tie goes to the one with more cues.
@@ -87,7 +86,7 @@ public sealed partial class ControlPanel : ContentPage {
                         if (targets.Length == 0) throw new InvalidOperationException("Las interfaces seleccionadas no tienen píxeles en el parcheo.");
                         // The export is built once, and every interface gets the same JSON with
                         // its own offset.
-                        using var device = await DeviceStateJson("(window.prepareDeviceExport(),{base:window.deviceExportBase,spin:window.deviceExportSpin})");
+                        using var exportOrigin = await DeviceStateJson("(window.prepareDeviceExport(),{base:window.deviceExportBase,spin:window.deviceExportSpin})");
                         var saved = new List<int>();
                         foreach (var assignment in targets) {
                             // Saves run one at a time, so a failure stops the rest. The message
@@ -95,7 +94,7 @@ public sealed partial class ControlPanel : ContentPage {
                             try {
                                 await VerifyInterface(assignment);
                                 await SaveDeviceScene(assignment.Device, choice.Slot, choice.CueId, InterfaceRouting.Offset(assignment.Number),
-                                    device.RootElement.GetRawText());
+                                    exportOrigin.RootElement.GetRawText());
                                 saved.Add(assignment.Number);
                             }
                             catch (Exception ex) { throw new InvalidOperationException($"{(saved.Count > 0 ? $"E{choice.Slot:00} guardada en interfaz {string.Join(", ", saved)}. " : "")}No se pudo guardar en interfaz {assignment.Number}: {ex.Message}", ex); }

@@ -49,10 +49,9 @@ public sealed partial class ControlPanel : ContentPage
                     {
                         launchDocumentsQueued = true;
                         // The first argument is skipped because it is the executable path.
-                        foreach (string raw in Environment.GetCommandLineArgs().Skip(1)
+                        foreach (string launchPath in Environment.GetCommandLineArgs().Skip(1)
                                      .Where(p => DrarizaDocuments.Supported(p) && File.Exists(p)))
                         {
-                            string launchPath = raw;
                             // File.Exists is checked now, but the file is opened only when the
                             // queued factory runs.
                             IncomingDocuments.Enqueue(Path.GetFileName(launchPath), () =>

@@ -44,12 +44,7 @@ public sealed partial class ControlPanel : ContentPage
             CollectMedia(effects, keys);
             // ToArray runs the check for every media key before the archive is created, so a
             // missing file aborts the save with no zip written.
-            var files = keys.Select(key =>
-            {
-                if (!DrarizaDocuments.MediaKey(key) || !File.Exists(Path.Combine(mediaRoot, key)))
-                    throw new InvalidDataException($"No se encuentra el medio: {key}");
-                return new FileInfo(Path.Combine(mediaRoot, key));
-            }).ToArray();
+            var files = keys.Select(MediaFile).ToArray();
             long total = files.Sum(file => file.Length), transferred = 0;
             using (var archive = System.IO.Compression.ZipFile.Open(temp, System.IO.Compression.ZipArchiveMode.Create))
             {

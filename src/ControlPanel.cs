@@ -234,7 +234,7 @@ public sealed partial class ControlPanel
     static int[] PatchCounts(PatchDocument document)
     {
         var counts = new int[4];
-        foreach (var led in document.Figures.SelectMany((VectorFigure f) => f.Leds)) {
+        foreach (var led in document.Figures.SelectMany(f => f.Leds)) {
             var output = led.Output[0] - 'A';
             if (output < 0 || output >= 4 || led.Number < 1 || led.Number > OutputCapacity.PixelsPerOutput)
                 throw new InvalidOperationException("Máximo dos interfaces y cuatro salidas de 1024 píxeles.");

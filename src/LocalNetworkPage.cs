@@ -95,7 +95,6 @@ public sealed class LocalNetworkPage:ContentPage
         // While a search holds the token, another click does nothing.
         if(cancellation!=null)return;
         cancellation=new();
-        var token=cancellation.Token;
         // Earlier results are cleared so the count starts again from zero.
         found.Clear();
         results.Children.Clear();

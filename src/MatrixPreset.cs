@@ -6,15 +6,15 @@ public static class OutputCapacity
     /// <summary>
     /// Output names are consecutive capital letters from 'A'. A count of 3 gives A, B, C.
     /// </summary>
-    public static List<string> Names(int count) => Enumerable.Range(0, count).Select(i => ((char)(65 + i)).ToString()).ToList();
+    public static List<string> Names(int count) => Enumerable.Range(0, count).Select(i => ((char)('A' + i)).ToString()).ToList();
     /// <summary>
     /// Only a one-letter name among the first count letters passes. With count 2, "C" fails.
     /// </summary>
-    public static bool Valid(string name, int count) => name is { Length: 1 } && name[0] >= 'A' && name[0] < 65 + count;
+    public static bool Valid(string name, int count) => name is { Length: 1 } && name[0] >= 'A' && name[0] < 'A' + count;
     public static int Limit(PatchDocument doc, string output)
     {
         if (!Valid(output, doc.OutputCount)) return 0;
-        var i = output[0] - 65;
+        var i = output[0] - 'A';
         // Outputs past the end of the stored list fall back to the document-wide chip type and
         // colour order.
         return i < doc.Outputs.Count ? doc.Outputs[i].Capacity : new PixelOutputSettings { ChipType = doc.ChipType, ColorOrder = doc.ColorOrder }.Capacity;
@@ -116,7 +116,7 @@ public static class MatrixGenerationPlacement
         // Works on a copy so the document's output list changes only if placement succeeds.
         var outputs = new List<PixelOutputSettings>(document.Outputs);
         while (outputs.Count < document.OutputCount) outputs.Add(new() { ChipType = document.ChipType, ColorOrder = document.ColorOrder });
-        outputs[port[0] - 65] = settings;
+        outputs[port[0] - 'A'] = settings;
         // Built at the origin and then moved into place by AutoPlace.
         var candidate = preset.Create(new V(0, 0), settings.Capacity);
         foreach (var point in candidate.Leds) point.Output = port;

@@ -38,8 +38,8 @@ public static class LayoutEditing
         if(!float.IsFinite(width)||!float.IsFinite(height)||width<=0||height<=0||columns<1||rows<1||corner<0||corner>3)throw new ArgumentException("Dimensiones inválidas.");
         // The pitch divides the size evenly and the origin is the center of the corner cell. Width
         // 8, 4 columns and corner 1 give pitch 2 and X 7.
-        float pitch=width/columns,pitchY=height/rows,right=corner is 1 or 3 ?width-pitch/2 :pitch/2,bottom=corner is 2 or 3 ?height-pitchY/2 :pitchY/2;
-        return(pitch,pitchY,new V(right,bottom));
+        float pitchX=width/columns,pitchY=height/rows,x=corner is 1 or 3 ?width-pitchX/2 :pitchX/2,y=corner is 2 or 3 ?height-pitchY/2 :pitchY/2;
+        return(pitchX,pitchY,new V(x,y));
     }
 }
 

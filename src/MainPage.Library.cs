@@ -253,10 +253,9 @@ public partial class MainPage
 
    async Task<string> DisplayActionSheetAsync( string title, string cancel, string destruction, params string[] buttons )
    {
-      var localized = await base.DisplayActionSheetAsync( UiPreferences.T( title ), UiPreferences.T( cancel ),
+      var result = await base.DisplayActionSheetAsync( UiPreferences.T( title ), UiPreferences.T( cancel ),
          destruction == null ? null : UiPreferences.T( destruction ),
          buttons.Select( UiPreferences.T ).ToArray() );
-      var result = localized;
       // Callers compare results against the untranslated button text, so the chosen label is
       // mapped back. Cancel maps back the same way, and any other result, such as a dismissed
       // sheet, is returned as is.
